@@ -1,0 +1,67 @@
+namespace Licensing;
+
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Win32;
+using RenneRex.Desktop.Licensing;
+
+[System.Reflection.Obfuscation(Exclude = false, ApplyToMembers = true)]
+internal sealed partial class LicenseStateStore
+{
+	/// <summary>
+	/// Fixed extra entropy for ProtectedData, hashed to 32 bytes; changing the string makes
+	/// existing protected copies unreadable.
+	/// </summary>
+	private static readonly byte[] Entropy = SHA256.HashData(Encoding.UTF8.GetBytes("NestOptimizer:LicenseState:v2:Entropy"));
+
+	private readonly string filePath;
+	private readonly string registryPath;
+
+	internal LicenseStateStore(string directory, string registryPath = @"Software\NestOptimizer")
+	{
+		this.filePath = Path.Combine(directory, "license.state");
+		this.registryPath = registryPath;
+	}
+
+	/// <summary>
+	/// Returns null when neither copy exists or both fail to load.
+	/// </summary>
+	internal LicenseLocalState? CollectStates()
+	{
+		var states = new List<LicenseLocalState>();
+
+		// Each source has its own try so one unreadable copy does not discard the other.
+		try
+		{
+			if (File.Exists(this.filePath))
+			{
+				this.LoadRecoveredProtectedState(File.ReadAllBytes(this.filePath), states);
+			}
+		}
+		catch (Exception ex) when (
+			ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException or FormatException)
+		{
+		}
+
+		try
+		{
+			using var key = Registry.CurrentUser.OpenSubKey(this.registryPath);
+			if (key?.GetValue("LicenseState") is string protectedValue)
+			{
+				this.LoadRecoveredProtectedState(Convert.FromBase64String(protectedValue), states);
+			}
+		}
+		catch (Exception ex) when (
+			ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException or FormatException)
+		{
+		}
+
+		// Highest Generation wins; ties go to the later HighestObservedUtc.
+		return states
+			.OrderByDescending(static (LicenseLocalState state) => state.Generation)
+			.ThenByDescending(static (LicenseLocalState state) => state.HighestObservedUtc)
+			.FirstOrDefault();
+	}
+}
