@@ -2,7 +2,7 @@ namespace RenneRex.Core;
 
 public sealed record PlanSelection(IReadOnlyList<string> Order, IReadOnlyDictionary<string, string> Starts);
 
-public sealed class PlanException(string code, Exception? inner = null) : Exception(code, inner)
+public sealed class PlanException(string code, string? detail = null) : Exception(detail is null ? code : code + ": " + detail)
 {
     public string Code { get; } = code;
 }

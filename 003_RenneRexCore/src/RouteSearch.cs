@@ -116,7 +116,7 @@ public static class RouteSearch
                     if (expired()) return null;
                     // Paths whose start is not Movable keep only their original start; every other
                     // candidate stays at infinity and is never picked over it.
-                    if (g[i].StartCapability != StartCapabilityKind.Movable && c[j].Id != g[i].OriginalStartId) continue;
+                    if (g[i].StartCapability == StartCapability.Fixed && c[j].Id != g[i].OriginalStartId) continue;
                     if (i == 0) { dp[j] = 0; continue; }
                     // Cancellation and the time budget are checked every 256 predecessor
                     // candidates, so paths with many starts still stop promptly.
