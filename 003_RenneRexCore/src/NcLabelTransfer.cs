@@ -7,12 +7,12 @@ public static class NcLabelTransfer
 {
     private static Regex FilePattern(string pattern)
     {
-        if (string.IsNullOrWhiteSpace(pattern) || pattern.Split(ASG.jg.bH(), StringSplitOptions.None).Length != 2 || pattern.IndexOfAny(new[] { '\\', '/' }) >= 0)
+        if (string.IsNullOrWhiteSpace(pattern) || pattern.Split(da.jg.bH(), StringSplitOptions.None).Length != 2 || pattern.IndexOfAny(new[] { '\\', '/' }) >= 0)
         {
-            throw new PlanException(ASG.jg.bh());
+            throw new PlanException(da.jg.bh());
         }
-        var expression = Regex.Escape(pattern).Replace(Regex.Escape(ASG.jg.bH()), ASG.jg.bI()).Replace(ASG.jg.bi(), ASG.jg.bJ()).Replace(ASG.jg.bj(), ASG.jg.bK());
-        return new(ASG.jg.bk() + expression + ASG.jg.bL(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
+        var expression = Regex.Escape(pattern).Replace(Regex.Escape(da.jg.bH()), da.jg.bI()).Replace(da.jg.bi(), da.jg.bJ()).Replace(da.jg.bj(), da.jg.bK());
+        return new(da.jg.bk() + expression + da.jg.bL(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
     }
     public static void Validate(NcLabelSettings profile)
     {
@@ -25,11 +25,11 @@ public static class NcLabelTransfer
                 continue;
             }
 
-            throw new PlanException(ASG.jg.bh());
+            throw new PlanException(da.jg.bh());
         }
         if (profile.SourceStart.Trim().Equals(profile.SourceEnd.Trim(), StringComparison.OrdinalIgnoreCase) || profile.TargetStart.Trim().Equals(profile.TargetEnd.Trim(), StringComparison.OrdinalIgnoreCase))
         {
-            throw new PlanException(ASG.jg.bh());
+            throw new PlanException(da.jg.bh());
         }
 
         _ = FilePattern(profile.SourceFilePattern);
@@ -40,9 +40,9 @@ public static class NcLabelTransfer
         var match = FilePattern(pattern).Match(Path.GetFileName(name));
         // NumberStyles.None allows digits only, with no sign or spaces; zero and values past int
         // range are rejected.
-        if (!match.Success || !int.TryParse(match.Groups[ASG.jg.bl()].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var number) || number < 1)
+        if (!match.Success || !int.TryParse(match.Groups[da.jg.bl()].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var number) || number < 1)
         {
-            throw new PlanException(ASG.jg.bM());
+            throw new PlanException(da.jg.bM());
         }
 
         return number;
@@ -51,22 +51,22 @@ public static class NcLabelTransfer
     {
         if (text.Contains('\0'))
         {
-            throw new PlanException(ASG.jg.bm());
+            throw new PlanException(da.jg.bm());
         }
 
-        var lines = Regex.Matches(text, ASG.jg.bN()).Where(static item => item.Length > 0).ToArray();
+        var lines = Regex.Matches(text, da.jg.bN()).Where(static item => item.Length > 0).ToArray();
         // Exactly one start marker must exist; zero or several matches are rejected rather than
         // guessed at.
         var markers = lines.Select(static (match, index) => (Match: match, Index: index)).Where(match => Protocol(match.Match).Equals(start.Trim(), StringComparison.OrdinalIgnoreCase)).ToArray();
         if (markers.Length != 1)
         {
-            throw new PlanException(ASG.jg.bn());
+            throw new PlanException(da.jg.bn());
         }
 
         var startMarker = markers[0];
         // The end marker is searched only after the start marker, so an end marker that comes
         // first is never used.
-        var endMarker = lines.Skip(startMarker.Index + 1).FirstOrDefault(item => Protocol(item).Equals(end.Trim(), StringComparison.OrdinalIgnoreCase)) ?? throw new PlanException(ASG.jg.bn());
+        var endMarker = lines.Skip(startMarker.Index + 1).FirstOrDefault(item => Protocol(item).Equals(end.Trim(), StringComparison.OrdinalIgnoreCase)) ?? throw new PlanException(da.jg.bn());
         // Start is the offset just past the start marker line, including its line break; End is
         // where the end marker line begins.
         return (startMarker.Match.Index + startMarker.Match.Length, endMarker.Index);
@@ -84,7 +84,7 @@ public static class NcLabelTransfer
         // with nothing.
         if (oldRange.End == oldRange.Start)
         {
-            throw new PlanException(ASG.jg.bO());
+            throw new PlanException(da.jg.bO());
         }
 
         // Keeps the target's own start and end marker lines and swaps only the text between them
@@ -101,7 +101,7 @@ public static class NcLabelTransfer
         Validate(profile);
         if (sheetCount < 1 || sources.Count != sheetCount || targets.Count != sheetCount)
         {
-            throw new PlanException(ASG.jg.cV());
+            throw new PlanException(da.jg.cV());
         }
 
         var old = new Dictionary<int, string>();
@@ -110,7 +110,7 @@ public static class NcLabelTransfer
         {
             if (!old.TryAdd(SheetNumber(source, profile.SourceFilePattern), source))
             {
-                throw new PlanException(ASG.jg.bM());
+                throw new PlanException(da.jg.bM());
             }
         }
 
@@ -118,7 +118,7 @@ public static class NcLabelTransfer
         {
             if (!outputs.TryAdd(SheetNumber(file.DestinationPath, profile.TargetFilePattern), file))
             {
-                throw new PlanException(ASG.jg.bM());
+                throw new PlanException(da.jg.bM());
             }
         }
 
@@ -126,7 +126,7 @@ public static class NcLabelTransfer
         // once, so each target gets exactly one source.
         if (Enumerable.Range(1, sheetCount).Any(n => !old.ContainsKey(n) || !outputs.ContainsKey(n)))
         {
-            throw new PlanException(ASG.jg.bM());
+            throw new PlanException(da.jg.bM());
         }
 
         var plans = new List<NcLabelReplacement>();
