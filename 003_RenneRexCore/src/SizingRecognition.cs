@@ -8,7 +8,7 @@ public static class SizingRecognition
     {
         var accepted = new HashSet<string>();
         var identities = (tools ?? Array.Empty<ToolRule>())
-            .Select(t => $"{t.Name}\n{t.Number}\n{t.Offset}").ToHashSet(StringComparer.Ordinal);
+            .Select(t => $"{t.Name}|{t.Number}|{t.Offset}").ToHashSet(StringComparer.Ordinal);
         var geometry = document.Geometry.ToDictionary(g => g.PathId);
         var outlines = (document.PlacementOutlines ?? Array.Empty<PlacementOutline>())
             .GroupBy(g => g.PlacementId).Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single());
