@@ -51,7 +51,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             var start = Point(x.GetProperty("Baslangic"));
             var contour = x.GetProperty("Kontur").EnumerateArray().Select(Point).ToArray();
             var options = new List<StartOption> { new("original", entry, exit, start) };
-            var capability = StartCapability.None;
+            var capability = StartCapability.Fixed;
             var closed = item.GetProperty("Kapali").GetBoolean();
             var tercih = "NO_CHANGE";
             var edges = JsonSerializer.Deserialize<List<KesimKenari>>(x.GetProperty("Kenarlar"), DocumentStore.Json)
@@ -85,7 +85,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
                     // preference falls back to NO_CHANGE.
                     if (adaylar.Count > 0)
                     {
-                        capability = StartCapability.ClosedLoop;
+                        capability = StartCapability.ClosedCandidates;
                         var yolOrigin = new KesimYoluKaydi
                         {
                             Baslangic = new KesimNoktasi(start.X, start.Y),
@@ -111,7 +111,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
                 }
                 else if (item.GetProperty("AcikUcDegistirilebilir").GetBoolean())
                 {
-                    capability = StartCapability.OpenEnd;
+                    capability = StartCapability.OpenEnds;
                     tercih = "OPEN_END";
                     // Reversing an open path swaps entry and exit and starts at the old exit.
                     options.Add(new StartOption("reverse", exit, entry, exit));

@@ -19,8 +19,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession
             EnsureBridge();
             // An empty macro result becomes an empty string, which JsonDocument.Parse rejects with
             // an exception.
-            using var document = JsonDocument.Parse(app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, app,
-                [Module + "SureDogrulama", drawing])?.ToString() ?? "");
+            using JsonDocument document = JsonDocument.Parse(app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, app,
+                new object?[] { Module + "SureDogrulama", drawing })?.ToString() ?? "");
             var root = document.RootElement;
             return (root.GetProperty("PathSeconds").GetDouble(), root.GetProperty("OperationSeconds").GetDouble());
         }, cancellation);
@@ -76,8 +76,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession
             if (!string.IsNullOrWhiteSpace(settings.PostFilePath))
                 UseSelectedPost(new CamContext(workingFile, workingFile, settings.PostFilePath,
                     false, PostHash(settings.PostFilePath)));
-            var result = app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null,
-                app, [Module + "SureDogrulama", drawing])?.ToString() ?? "";
+            string result = app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null,
+                app, new object?[] { Module + "SureDogrulama", drawing })?.ToString() ?? "";
             // The macro returns a string starting with "ERROR|" instead of JSON on failure; it is
             // turned into "CamBusy" before parsing is attempted.
             if (result.StartsWith("ERROR|", StringComparison.Ordinal))
@@ -89,7 +89,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession
 
     private void BringCamForward()
     {
-        app!.GetType().InvokeMember("Visible", System.Reflection.BindingFlags.SetProperty, null, app, [true]);
+        app!.GetType().InvokeMember("Visible", System.Reflection.BindingFlags.SetProperty, null, app, new object[] { true });
         var frame = app.GetType().InvokeMember("Frame", System.Reflection.BindingFlags.GetProperty, null, app, null);
         try
         {
@@ -141,11 +141,11 @@ public sealed partial class RenneRexSession : IAlphaCamSession
             // The baseline is saved before the post-processor is applied or data is exported, so
             // its hash reflects the untouched drawing.
             drawing.GetType().InvokeMember("SaveAs", System.Reflection.BindingFlags.InvokeMethod, null,
-                drawing, [baselineFile]);
+                drawing, new object[] { baselineFile });
             // Saving again to the working path leaves the drawing bound to the working file rather
             // than the baseline copy.
             drawing.GetType().InvokeMember("SaveAs", System.Reflection.BindingFlags.InvokeMethod, null,
-                drawing, [workingFile]);
+                drawing, new object[] { workingFile });
             if (!string.IsNullOrWhiteSpace(settings.PostFilePath))
                 UseSelectedPost(new CamContext(workingFile, workingFile, settings.PostFilePath,
                     false, PostHash(settings.PostFilePath)));

@@ -61,8 +61,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             if (PlanMetrics.Distance(expectedStart.Entry, actualStart.Entry) > 0.001 || PlanMetrics.Distance(expectedStart.Exit, actualStart.Exit) > 0.001)
                 throw new PlanException("NativeVerificationFailed");
             if (!SameContour(beforeGeometry[original.Id].Contour, after[candidate.Id].Contour,
-                original.StartCapability == StartCapability.Cyclic,
-                original.StartCapability == StartCapability.Open && expectedStart.Id == "reverse"))
+                original.StartCapability == StartCapability.ClosedCandidates,
+                original.StartCapability == StartCapability.OpenEnds && expectedStart.Id == "reverse"))
                 throw new PlanException("NativeVerificationFailed");
             observed.Add(original.Id, candidate.NativeSeconds);
         }
@@ -149,8 +149,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             var item = document.Paths[index[id]]; var row = rows[index[id]]; var final = row.GetProperty("Ozet");
             var programmed = item.Starts.Single(s => s.Id == item.OriginalStartId);
             var apply = item.Starts.Single(s => s.Id == (document.Selection.Starts.GetValueOrDefault(id) ?? item.OriginalStartId));
-            var change = item.StartCapability == StartCapability.None ? "NO_CHANGE" :
-                item.StartPreference.Length > 0 ? item.StartPreference : item.StartCapability == StartCapability.Open ? "OPEN_END" : "CORNER";
+            var change = item.StartCapability == StartCapability.Fixed ? "NO_CHANGE" :
+                item.StartPreference.Length > 0 ? item.StartPreference : item.StartCapability == StartCapability.OpenEnds ? "OPEN_END" : "CORNER";
             var replacements = item.Starts.Select(start => start.Position ?? start.Entry);
             return new { Id = id, Index = index[id], Operation = row.GetProperty("Operasyon").GetInt32(), Tool = row.GetProperty("Takim").GetString()!,
                 Fixed = row.GetProperty("SabitSiraDestekli").GetBoolean(), Change = change, replacements,

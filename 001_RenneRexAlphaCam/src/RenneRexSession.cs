@@ -13,8 +13,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
     /// block its dispatcher loop.
     /// </summary>
     private readonly TaskCompletionSource<System.Windows.Threading.Dispatcher> ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private object? app;
-    private object? drawing;
+    private dynamic? app;
+    private dynamic? drawing;
     private string workingFile = "";
     private string preparedFilePath = "";
     private string preparedFileHash = "";
