@@ -37,7 +37,7 @@ public static class DemoDocument
                 // Only the four distinct corners become start options; the closing point is left
                 // out.
                 var options = pts.Take(4).Select((p, i) => new StartOption(i == 0 ? d.x9Rv : d.x9Rw + i, p, p)).ToArray();
-                tools.Add(new ToolPathRecord(id, sheet.Id, id, d.x9Rx, sheet.Id, d.x9Ry, StartCapability.LinkedGeometry, d.x9Rv, options, Array.Empty<string>(), 45 + k, 0, false, string.Empty, string.Empty, true, true, null, string.Empty));
+                tools.Add(new ToolPathRecord(id, sheet.Id, id, d.x9Rx, sheet.Id, d.x9Ry, StartCapability.ClosedCandidates, d.x9Rv, options, Array.Empty<string>(), 45 + k, 0, false, string.Empty, string.Empty, true, true, null, string.Empty));
                 paths.Add(new PathGeometry(id, d.x9Rz + (k + 1), pts));
             }
         }
