@@ -50,6 +50,33 @@ internal sealed partial class LicenseManager
 
     private static string GetClientVersion() => Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? LazyStringTable.CT();
 
+    /// <summary>
+    /// Activates online with a licence code: spaces and hyphens are dropped and letters
+    /// uppercased, as the window's help text says; the signed lease must answer this request.
+    /// </summary>
+    internal async Task CheckAsync(string key, CancellationToken cancellationToken)
+    {
+        if (!initialized) await this.InitializeAsync(cancellationToken);
+        string code = new string(key.Where(character => !char.IsWhiteSpace(character) && character != '-').ToArray()).ToUpperInvariant();
+        await gate.WaitAsync(cancellationToken);
+        try
+        {
+            string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            object body = new
+            {
+                action = LazyStringTable.f(), mode = LazyStringTable.cy(), nonce, client_id = state!.InstallationId, license_key = code,
+                claims = hardware!.Claims, fingerprint = hardware.Fingerprint, client_version = GetClientVersion(),
+                events = (state.PendingEvents ?? Array.Empty<LicenseClientEvent>()).Take(20).ToArray()
+            };
+            Reply reply = await this.PostAsync(body, cancellationToken);
+            LicenseLease lease = leaseVerifier.VerifyActivation(reply.Lease!, nonce, state.InstallationId, hardware, null, state.Sequence,
+                null, state.ServerUtc);
+            ApplyLease(reply.Lease!, lease, reply.DeviceToken);
+            VerifyLease(null, true);
+        }
+        finally { gate.Release(); idleCallbacks?.Invoke(); }
+    }
+
     internal void Activate(string code) => this.VerifyLease(code, true);
 
     /// <summary>
@@ -65,7 +92,7 @@ internal sealed partial class LicenseManager
             LicenseEnvelope? envelope = state?.Envelope;
             if (envelope is not null)
             {
-                try { Lease2 = leaseVerifier.A(envelope); }
+                try { Lease2 = leaseVerifier.Verify(envelope); }
                 catch (PlanException) { }
             }
         }

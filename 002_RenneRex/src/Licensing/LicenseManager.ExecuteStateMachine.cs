@@ -35,7 +35,7 @@ internal sealed partial class LicenseManager
             Reply reply = await this.PostAsync(body, cancellationToken);
             // The lease is checked against this request's nonce, identity, hardware and the
             // previous sequence and server time.
-            LicenseLease lease = leaseVerifier.A(reply.Lease!, nonce, state!.InstallationId, hardware!, state.ActivationId, state.Sequence,
+            LicenseLease lease = leaseVerifier.VerifyActivation(reply.Lease!, nonce, state!.InstallationId, hardware!, state.ActivationId, state.Sequence,
                 state.LicenseId, state.ServerUtc);
             ApplyLease(reply.Lease!, lease, mode == LazyStringTable.cw() ? null : state.DeviceToken);
             if (mode == LazyStringTable.cx()) VerifyLease(null, true); else SetLastError(LazyStringTable.cY());

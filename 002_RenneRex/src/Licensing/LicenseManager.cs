@@ -25,6 +25,7 @@ internal sealed partial class LicenseManager : IDisposable
     private readonly Func<string> installationIdProvider;
     private readonly TimeProvider timeProvider;
     private readonly bool recordLaunchEvent;
+    private readonly RenneRex.Licensing.LicenseVerifier leaseVerifier;
     /// <summary>
     /// Serialises online requests so that two calls never post with the same state or overlap their
     /// lease updates.
@@ -52,6 +53,22 @@ internal sealed partial class LicenseManager : IDisposable
     /// Lazy singleton: the instance is created on first GetInstance call and shared afterwards.
     /// </summary>
     private static readonly Lazy<LicenseManager> instance = new(() => new LicenseManager());
+
+    /// <summary>
+    /// The state lives in the user's local application data folder; the hardware claims and the
+    /// installation id come from this machine, and launches are recorded as client events.
+    /// </summary>
+    private LicenseManager()
+    {
+        stateStore = new LicenseStateStore(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LazyStringTable.ComponentName()));
+        httpClient = new HttpClient();
+        hardwareProvider = cancellationToken => Task.Run(HardwareLicenseReader.BuildLicense, cancellationToken);
+        installationIdProvider = HardwareLicenseReader.GetMachineGuid;
+        timeProvider = TimeProvider.System;
+        recordLaunchEvent = true;
+        leaseVerifier = new RenneRex.Licensing.LicenseVerifier(ReadResourceText());
+    }
 
     internal static LicenseManager GetInstance() => instance.Value;
 
@@ -103,6 +120,24 @@ internal sealed partial class LicenseManager : IDisposable
             Action remaining = (Action)Delegate.Remove(expected, callback)!;
             current = Interlocked.CompareExchange(ref idleCallbacks, remaining, expected);
         } while (!ReferenceEquals(current, expected));
+    }
+
+    /// <summary>
+    /// Checks the stored lease offline at the server time projected from the last observed server
+    /// time and the monotonic clock; with update set, the lease becomes Lease2.
+    /// </summary>
+    private void VerifyLease(string? feature, bool update)
+    {
+        LicenseLocalState? current;
+        DateTimeOffset anchor;
+        long timestamp;
+        lock (syncRoot) { current = state; anchor = serverTimeUtc; timestamp = serverTimestamp; }
+        if (current?.Envelope is null || current.ActivationId is null || current.LicenseId is null || hardware is null)
+            throw new PlanException(LazyStringTable.T());
+        DateTimeOffset now = RenneRex.Licensing.LicenseVerifier.ProjectTime(anchor, timeProvider.GetElapsedTime(timestamp), timeProvider.GetUtcNow());
+        LicenseLease lease = leaseVerifier.VerifyLease(current.Envelope, current.InstallationId, hardware, now, current.Sequence,
+            current.ActivationId, current.LicenseId, feature);
+        if (update) lock (syncRoot) Lease2 = lease;
     }
 
     /// <summary>

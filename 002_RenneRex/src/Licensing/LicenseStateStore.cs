@@ -64,4 +64,26 @@ internal sealed partial class LicenseStateStore
 			.ThenByDescending(static (LicenseLocalState state) => state.HighestObservedUtc)
 			.FirstOrDefault();
 	}
+
+	/// <summary>
+	/// Saves the state, protected for the current user, to both places that CollectStates reads:
+	/// the file, replaced through a temporary beside it, and the registry value.
+	/// </summary>
+	internal void A(LicenseLocalState state)
+	{
+		byte[] data = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(state), Entropy, DataProtectionScope.CurrentUser);
+		Directory.CreateDirectory(Path.GetDirectoryName(this.filePath)!);
+		string temporary = this.filePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+		File.WriteAllBytes(temporary, data);
+		File.Move(temporary, this.filePath, true);
+		using var key = Registry.CurrentUser.CreateSubKey(this.registryPath);
+		key.SetValue("LicenseState", Convert.ToBase64String(data));
+	}
+
+	private void LoadRecoveredProtectedState(byte[] data, List<LicenseLocalState> states)
+	{
+		LicenseLocalState? state = JsonSerializer.Deserialize<LicenseLocalState>(
+			ProtectedData.Unprotect(data, Entropy, DataProtectionScope.CurrentUser));
+		if (state is not null) states.Add(state);
+	}
 }

@@ -18,3 +18,9 @@ internal sealed record LicenseLocalState(
 	DateTimeOffset HighestObservedUtc = default,
 	long ServerOffsetTicks = 0,
 	LicenseClientEvent[]? PendingEvents = null);
+
+/// <summary>
+/// A client event waiting to be sent with the next online licence call, until the service
+/// acknowledges its Id.
+/// </summary>
+internal sealed record LicenseClientEvent(string Id, string Type, DateTimeOffset OccurredUtc);
