@@ -102,6 +102,59 @@ public sealed class PlateView : FrameworkElement
         e.Handled=true;
     }
     /// <summary>
+    /// Draws the sheet, every path contour on it with the selected one marked, the rapids between
+    /// consecutive paths of the selection and, in manual mode, the start options of the first path
+    /// when it may be restarted; the hit areas are filled as it draws.
+    /// </summary>
+    protected override void OnRender(DrawingContext dc)
+    {
+        base.OnRender(dc);
+        hitAreas.Clear(); startHitAreas.Clear();
+        if(document is null || sheet is null || BaseScale<=0)return;
+        var scale=BaseScale*zoom; var origin=Offset(zoom)+pan; var plate=sheet;
+        // Sheet millimetres map to screen pixels with Y pointing up, as in the CAM drawing.
+        Point Screen(PointMm p)=>new(origin.X+(p.X-plate.OriginX)*scale,origin.Y+(plate.HeightMm-(p.Y-plate.OriginY))*scale);
+        var border=new Pen(ThemeBrush("Brush.Border",Brushes.Gray),1);
+        dc.DrawRectangle(ThemeBrush("Brush.Sheet",Brushes.White),border,new Rect(origin.X,origin.Y,plate.WidthMm*scale,plate.HeightMm*scale));
+        var pathPen=new Pen(ThemeBrush("Brush.Path",Brushes.SteelBlue),1.5); var selectedPen=new Pen(ThemeBrush("Brush.Selected",Brushes.OrangeRed),3);
+        var geometry=document.Geometry.ToDictionary(g=>g.PathId);
+        var paths=document.Paths.Where(p=>p.SheetId==plate.Id).ToDictionary(p=>p.Id);
+        StartOption Selected(ToolPathRecord path)=>path.Starts.First(s=>s.Id==(document.Selection.Starts.GetValueOrDefault(path.Id)??path.OriginalStartId));
+        foreach(var path in paths.Values)
+        {
+            var points=(geometry.GetValueOrDefault(path.Id)?.Contour ?? []).Select(Screen).ToArray();
+            if(points.Length==0)points=path.Starts.Select(s=>Screen(s.Entry)).ToArray();
+            var figure=new StreamGeometry();
+            using(var context=figure.Open()){context.BeginFigure(points[0],false,false);context.PolyLineTo(points.Skip(1).ToArray(),true,true);}
+            figure.Freeze();
+            dc.DrawGeometry(null,path.Id==selected?selectedPen:pathPen,figure);
+            var bounds=new Rect(points[0],points[0]); foreach(var point in points)bounds.Union(point);
+            hitAreas[path.Id]=bounds;
+        }
+        if(ShowRapids)
+        {
+            var rapid=new Pen(ThemeBrush("Brush.Rapid",Brushes.MediumPurple),1){DashStyle=DashStyles.Dash};
+            ToolPathRecord? previous=null;
+            // Rapids join consecutive paths of the selection order while both are on this sheet.
+            foreach(var id in document.Selection.Order)
+            {
+                var path=paths.GetValueOrDefault(id);
+                if(path is not null&&previous is not null)dc.DrawLine(rapid,Screen(Selected(previous).Exit),Screen(Selected(path).Entry));
+                previous=path;
+            }
+        }
+        if(ManualMode&&ManualSizing.CanChangeFirstStart(document,plate.Id)&&ManualSizing.First(document,plate.Id) is {} first)
+        {
+            var marker=ThemeBrush("Brush.StartOption",Brushes.Orange); var chosen=Selected(first).Id;
+            foreach(var start in first.Starts)
+            {
+                var point=Screen(start.Position??start.Entry);
+                dc.DrawEllipse(start.Id==chosen?marker:null,new Pen(marker,2),point,5,5);
+                startHitAreas[start.Id]=point;
+            }
+        }
+    }
+    /// <summary>
     /// Falls back to 400x300 under unbounded measure, since an infinite size cannot be returned.
     /// </summary>
     protected override Size MeasureOverride(Size availableSize) { var w=double.IsInfinity(availableSize.Width)?400:availableSize.Width; var h=double.IsInfinity(availableSize.Height)?300:availableSize.Height; return new(w,h); }
