@@ -118,7 +118,7 @@ public partial class SettingsWindow : Window
         if (readTools is null || importing) return;
         var dialog = new OpenFileDialog
         {
-            Filter = "OpenFileDialog.Filter.MachiningTool", Multiselect = true, CheckFileExists = true
+            Filter = translate("OpenFileDialog.Filter.MachiningTool"), Multiselect = true, CheckFileExists = true
         };
         // Starts the file picker in the folder of the first listed tool whose file still exists;
         // rows with missing files are skipped.
@@ -237,7 +237,7 @@ public partial class SettingsWindow : Window
 
     private void ChoosePost(object sender, RoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog { Filter = "OpenFileDialog.Filter.PostTool", CheckFileExists = true };
+        var dialog = new OpenFileDialog { Filter = translate("OpenFileDialog.Filter.PostTool"), CheckFileExists = true };
         if (dialog.ShowDialog(this) == true) PostPath.Text = dialog.FileName;
     }
     private void ChooseNc(object sender, RoutedEventArgs e)
