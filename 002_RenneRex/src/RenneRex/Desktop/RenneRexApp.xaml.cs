@@ -1,17 +1,69 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Licensing;
 using RenneRex.Core;
+using Resources;
 
 namespace RenneRex.Desktop;
 
 public partial class RenneRexApp : Application
 {
     LicenseManager? license;
+    ResourceDictionary? strings;
+    static readonly string SettingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        LazyStringTable.ComponentName(), "settings.json");
+
+    /// <summary>Looks a text up in the application's strings; a key without text shows as itself.</summary>
+    internal static string Text(string key) => Current?.TryFindResource(key) as string ?? key;
+
+    /// <summary>
+    /// Loads the settings, strings and theme, then shows the licence window; without a licence the
+    /// program ends, with one the main window opens.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // The licence dialog closes before the main window opens, so closing it must not end the program.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        var settings = File.Exists(SettingsFile)
+            ? JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(SettingsFile), DocumentStore.Json) ?? new UserSettings()
+            : new UserSettings();
+        UseLanguage(settings.Language);
+        ThemeManager.Apply(settings.Theme);
+        license = LicenseManager.GetInstance();
+        if (new LicenseWindow(license, Text, startup: true).ShowDialog() != true) { Shutdown(); return; }
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        MainWindow = new MainWindow(settings, license, Text);
+        MainWindow.Show();
+    }
+
+    /// <summary>Saves the settings and applies their language and theme.</summary>
+    internal async Task SaveSettingsAsync(UserSettings settings)
+    {
+        await DocumentStore.SaveAsync(SettingsFile, settings);
+        UseLanguage(settings.Language);
+        ThemeManager.Apply(settings.Theme);
+    }
+
+    /// <summary>
+    /// Swaps in the strings of English, Japanese or Russian; any other setting, Auto among them,
+    /// takes the system's UI language when it is one of those, else English.
+    /// </summary>
+    void UseLanguage(string language)
+    {
+        string[] offered = ["en", "ja", "ru"];
+        var system = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        var chosen = offered.Contains(language) ? language : offered.Contains(system) ? system : "en";
+        var next = new ResourceDictionary { Source = new Uri($"/RenneRex;component/src/RenneRex/Desktop/Strings/{chosen}.xaml", UriKind.Relative) };
+        if (strings is not null) Resources.MergedDictionaries.Remove(strings);
+        Resources.MergedDictionaries.Add(strings = next);
+    }
 
     protected override void OnExit(ExitEventArgs e) { license?.Dispose(); base.OnExit(e); }
 }
