@@ -82,6 +82,22 @@ public class RouteSearchTests
     }
 
     [Fact]
+    public void The_optimiser_reverses_an_open_path_when_that_is_shorter()
+    {
+        PointMm entry = new(100, 0), exit = new(20, 0);
+        var line = new ToolPathRecord("line", Sheet.Id, "P-line", "T1", "B1", "fp-line", StartCapability.OpenEnds, "original",
+            [new StartOption("original", entry, exit, entry), new StartOption("reverse", exit, entry, exit)], [], 10);
+        var paths = new[] { Square("a", 0, 0, capability: StartCapability.Fixed), line, Square("c", 110, 0, capability: StartCapability.Fixed) };
+        var document = Document(paths) with { Geometry = [new PathGeometry("line", "line", [entry, new PointMm(60, 0), exit])] };
+
+        var result = RouteSearch.Run(document, TimeSpan.FromSeconds(10));
+
+        Assert.Equal(["a", "line", "c"], result.Plan.Order);
+        Assert.Equal("reverse", result.Plan.Starts["line"]);
+        Assert.Equal(30, result.AfterMm, 6);
+    }
+
+    [Fact]
     public void The_optimiser_throws_on_cancellation()
     {
         using var cancelled = new CancellationTokenSource();
