@@ -52,7 +52,7 @@ public static class KesimOptimizasyonu
             // its candidates, with the entry and exit that each candidate gives.
             var adaylar = yollar.Values.SelectMany(y => y).ToDictionary(y => y.Id, y => Baslangiclar(y)
                 .Select(a => new Aday(a, KesimHesaplama.HareketNoktasi(y, a, false), KesimHesaplama.HareketNoktasi(y, a, true))).ToArray());
-            var eldeki = yollar.Values.SelectMany(y => y).Select(y =>
+            var eldeki = mevcut.SelectMany(p => yollar[p.Id]).Select(y =>
             {
                 var bas = plan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id) ?? y.Baslangic;
                 return new Aday(bas, KesimHesaplama.HareketNoktasi(y, bas, false), KesimHesaplama.HareketNoktasi(y, bas, true));
