@@ -51,12 +51,9 @@ public static class KesimOptimizasyonu
             // A protected, fixed or Dokunma path keeps its start; every other path chooses among
             // its candidates, with the entry and exit that each candidate gives.
             var adaylar = yollar.Values.SelectMany(y => y).ToDictionary(y => y.Id, y => Baslangiclar(y)
-                .Select(a => new Aday(a, KesimHesaplama.HareketNoktasi(y, a, false), KesimHesaplama.HareketNoktasi(y, a, true))).ToArray());
-            var eldeki = mevcut.SelectMany(p => yollar[p.Id]).Select(y =>
-            {
-                var bas = plan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id) ?? y.Baslangic;
-                return new Aday(bas, KesimHesaplama.HareketNoktasi(y, bas, false), KesimHesaplama.HareketNoktasi(y, bas, true));
-            }).ToArray();
+                .Select(a => Hareket(y, a)).ToArray());
+            var eldeki = mevcut.SelectMany(p => yollar[p.Id])
+                .Select(y => Hareket(y, plan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id) ?? y.Baslangic)).ToArray();
             var baslangic = Enumerable.Range(1, Math.Max(0, eldeki.Length - 1)).Sum(i => Uzaklik(eldeki[i - 1].Cikis, eldeki[i].Giris));
 
             (double Mesafe, Dictionary<string, KesimNoktasi> Baslangiclar) Degerlendir(IReadOnlyList<KesimParcasi> sira)
@@ -188,6 +185,10 @@ public static class KesimOptimizasyonu
             GrupSayisi = bloklar.Count, DegisenGrup = degisen, IsciSayisi = 1
         };
     }
+
+    /// <summary>A start with the entry and exit it gives the path.</summary>
+    private static Aday Hareket(KesimYoluKaydi y, KesimNoktasi bas) =>
+        new(bas, KesimHesaplama.HareketNoktasi(y, bas, false), KesimHesaplama.HareketNoktasi(y, bas, true));
 
     private static IReadOnlyList<KesimNoktasi> Baslangiclar(KesimYoluKaydi y) =>
         !string.IsNullOrEmpty(y.BaslangicKorumaNedeni) || y.BaslangicTercihi == BaslangicTercihleri.Dokunma()
