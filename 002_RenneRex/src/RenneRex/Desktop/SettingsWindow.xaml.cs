@@ -20,7 +20,7 @@ public partial class SettingsWindow : Window
     public SettingsWindow() : this(
         new UserSettings(string.Empty, false, null, 30, string.Empty, string.Empty, string.Empty, string.Empty, false,
             string.Empty, string.Empty, 30000d, 8d, string.Empty, string.Empty, null, string.Empty, null),
-        key => Application.Current?.TryFindResource(key) as string ?? key) =>
+        RenneRexApp.Text) =>
         BrandingServices.Apply(this);
 
     public SettingsWindow(UserSettings settings, Func<string, string> text,
