@@ -83,7 +83,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable
     baseline=ReadBaselineTimes(document.OriginalPaths??document.Paths,Run("SureleriAktar","",cancellation));
     if(PostHash(selected.ActivePost)!=selected.PostSha256)throw new PlanException("PostChanged");
    }
-   finally{ReleaseDrawing();}
+   // The baseline drawing is finished and the working drawing opened again, as after measuring.
+   finally{((dynamic)app!).Run(Module+"Bitir");ReleaseDrawing();ReloadWorkingDrawing();}
    return document with{OriginalPaths=baseline,TimingParameters=parameters,AppliedTimes=null,TimingPostPath=selected.ActivePost,
     TimingPostSha256=selected.PostSha256};
   },cancellation);
