@@ -36,9 +36,10 @@ internal static class AlphaCamLauncher
         {
             Type type = Type.GetTypeFromProgID("WScript.Shell") ?? throw new PlanException("CamLaunchUnavailable");
             shell = Activator.CreateInstance(type);
-            // Duplicates across folders are removed case-insensitively, and the descending order
-            // tries the name with the highest number first.
-            foreach (string shortcut in shortcuts.Distinct(StringComparer.OrdinalIgnoreCase).OrderDescending(StringComparer.OrdinalIgnoreCase))
+            // Duplicates across folders are removed case-insensitively, and the descending order of
+            // the number in the name tries the highest number first; a name without one comes last.
+            foreach (string shortcut in shortcuts.Distinct(StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(path => int.TryParse(Regex.Match(Path.GetFileName(path), @"\d+").Value, out int number) ? number : -1))
             {
                 object? link = null;
                 try
