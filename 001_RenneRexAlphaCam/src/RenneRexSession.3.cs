@@ -17,10 +17,14 @@ public sealed partial class RenneRexSession : IAlphaCamSession
         {
             if (app == null || drawing == null) throw new PlanException("CamDisconnected");
             EnsureBridge();
-            // An empty macro result becomes an empty string, which JsonDocument.Parse rejects with
-            // an exception.
-            using JsonDocument document = JsonDocument.Parse(app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, app,
-                new object?[] { Module + "SureDogrulama", drawing })?.ToString() ?? "");
+            string result = app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, app,
+                new object?[] { Module + "SureDogrulama", drawing })?.ToString() ?? "";
+            // A failure comes back as a string starting with "ERROR|" and becomes "CamBusy", as in
+            // ReadInitialTimeAsync. An empty macro result becomes an empty string, which
+            // JsonDocument.Parse rejects with an exception.
+            if (result.StartsWith("ERROR|", StringComparison.Ordinal))
+                throw new PlanException("CamBusy", result);
+            using JsonDocument document = JsonDocument.Parse(result);
             var root = document.RootElement;
             return (root.GetProperty("PathSeconds").GetDouble(), root.GetProperty("OperationSeconds").GetDouble());
         }, cancellation);
