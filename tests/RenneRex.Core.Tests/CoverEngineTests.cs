@@ -1,4 +1,5 @@
 using RenneRex.Core.CoverEngine;
+using RenneRex.Core.DxfDuzenleyici;
 
 namespace RenneRex.Core.Tests;
 
@@ -87,6 +88,29 @@ public class CoverEngineTests
         Assert.Null(KesimSureTahmini.Toplam(belge, new KesimMakineSureAyarlari { BosHareketMmDk = 6000 }).OnceSaniye);
         Assert.Equal("—", KesimSureTahmini.Bicimlendir(null));
         Assert.Equal("1:00:00", KesimSureTahmini.Bicimlendir(3599.6));
+    }
+
+    /// <summary>Part b follows a in one cut group; its stored start is the corner farthest from a's exit.</summary>
+    static KesimPlakasi Ardisik(Action<KesimYoluKaydi> kural)
+    {
+        var b = Parca("b", "B", 40, 0, 1);
+        var yol = b.Yollar[0];
+        yol.Baslangic = yol.Giris = yol.Cikis = N(50, 10);
+        kural(yol);
+        return new KesimPlakasi { No = 1, Parcalar = [Parca("a", "A", 0, 0, 0), b], OptimizasyonSirasi = ["a", "b"] };
+    }
+
+    [Fact]
+    public void Protected_and_closed_paths_keep_their_stored_start_after_an_earlier_part()
+    {
+        (double, double) Onizle(Action<KesimYoluKaydi> kural)
+        {
+            var bas = KesimHesaplama.Onizleme(Ardisik(kural))["b"];
+            return (bas.X, bas.Y);
+        }
+        Assert.Equal((40.0, 0.0), Onizle(_ => { }));
+        Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicKorumaNedeni = "korunan"));
+        Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicTercihi = DxfDiliYerel.HesapsaClosed));
     }
 
     static KesimPlakasi Grup(int no, double referans) => new()

@@ -205,8 +205,8 @@ public static class KesimHesaplama
 
     /// <summary>
     /// Each cut group chains on its own. A part's start is the optimised start if set, else the
-    /// candidate nearest the previous exit in that group, else the chosen first start, else the
-    /// stored start.
+    /// candidate nearest the previous exit in that group (not for protected or HesapsaClosed
+    /// paths), else the chosen first start, else the stored start.
     /// </summary>
     public static Dictionary<string, KesimNoktasi> Onizleme(KesimPlakasi plaka)
     {
@@ -223,6 +223,7 @@ public static class KesimHesaplama
             var secili = plaka.OptimizasyonBaslangiclari.TryGetValue(yol.Id, out var hedef)
                 ? hedef
                 : referans is not null && yol.Adaylar.Count > 0
+                    && yol.BaslangicTercihi != DxfDiliYerel.HesapsaClosed && string.IsNullOrEmpty(yol.BaslangicKorumaNedeni)
                     ? EnYakin(yol.Adaylar, referans)
                     : ilk ?? yol.Baslangic;
             sonuc[parca.Id] = secili;
