@@ -111,6 +111,16 @@ public class CoverEngineTests
         Assert.Equal((40.0, 0.0), Onizle(_ => { }));
         Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicKorumaNedeni = "korunan"));
         Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicTercihi = DxfDiliYerel.HesapsaClosed));
+
+        // Rebuilding the blocks from the sheet's order, and updating a saved route from it.
+        var plaka = Ardisik(y => y.BaslangicTercihi = DxfDiliYerel.HesapsaClosed);
+        var belge = new KesimDuzenlemeBelgesi { Plakalar = [plaka], TumYolSirasi = ["a-y", "b-y"], TumTakimVerileriHazir = true };
+        var bas = Assert.Single(KesimTakimRotalari.Olustur(belge)).Plan.OptimizasyonBaslangiclari["b-y"];
+        Assert.Equal((50.0, 10.0), (bas.X, bas.Y));
+        var rota = new KesimTakimRotasi { PlakaNo = 1, YolSirasi = ["a-y", "b-y"] };
+        belge.TakimRotalari.Add(rota);
+        KesimTakimRotalari.EbatlamaSeciminiGuncelle(belge, plaka);
+        Assert.Equal((50.0, 10.0), (rota.Baslangiclar["b-y"].X, rota.Baslangiclar["b-y"].Y));
     }
 
     static KesimPlakasi Grup(int no, double referans) => new()

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using RenneRex.Core.DxfDuzenleyici;
 namespace RenneRex.Core.CoverEngine;
 /// <summary>
 /// Plakalardaki kesim yollarını aynı takımla ardışık işlenen bloklara ayırır.
@@ -201,6 +202,7 @@ public static class KesimTakimRotalari
                             // Baslangic, and each later path uses the candidate nearest the
                             // previous motion point.
                             if (y.BaslangicTercihi != BaslangicTercihleri.Dokunma() &&
+                                y.BaslangicTercihi != DxfDiliYerel.HesapsaClosed &&
                                 string.IsNullOrEmpty(y.BaslangicKorumaNedeni))
                             {
                                 var optimized = base0.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id);
@@ -365,6 +367,7 @@ public static class KesimTakimRotalari
                     {
                         var start = y.Baslangic;
                         if (!sifirla && y.BaslangicTercihi != BaslangicTercihleri.Dokunma() &&
+                            y.BaslangicTercihi != DxfDiliYerel.HesapsaClosed &&
                             string.IsNullOrEmpty(y.BaslangicKorumaNedeni))
                         {
                             // A stored sheet start takes precedence; the first-start search or
