@@ -17,7 +17,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         drawing!.SaveAs(workingFile!);
         preparedWorkingPath = workingFile;
         preparedFilePath = temporary;
-        preparedFileHash = PostHash(temporary);
+        preparedFileHash = FileHash(temporary);
     }
 
     /// <summary>

@@ -18,14 +18,14 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 			if (!BridgeLoaded())
 			{
 				var path = RenneRexBridge.Extract();
-				((dynamic)app).OpenVBAProject(path);
+				app.OpenVBAProject(path);
 				if (!BridgeLoaded()) throw new PlanException("BridgeMissing", path);
 			}
 			// The protocol number and the build id must both match the embedded bridge, or a stale
 			// macro already open in the host would be used.
-			if (Convert.ToInt32(((dynamic)app).Run(Module + "ProtokolSurumu")) != 3)
+			if (Convert.ToInt32(app.Run(Module + "ProtokolSurumu")) != 3)
 				throw new PlanException("BridgeVersion");
-			if (!StringComparer.Ordinal.Equals(Convert.ToString(((dynamic)app).Run(Module + "BridgeBuildId")), RenneRexBridge.Descriptor.BuildId))
+			if (!StringComparer.Ordinal.Equals(Convert.ToString(app.Run(Module + "BridgeBuildId")), RenneRexBridge.Descriptor.BuildId))
 				throw new PlanException("BridgeVersion");
 			bridgeAvailable = true;
 		}
@@ -54,7 +54,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 		try
 		{
 				cancellation.ThrowIfCancellationRequested();
-				result = Convert.ToString(((dynamic)app).Run(Module + function, drawing, input.Length > 0 ? inputPath : "",
+				result = Convert.ToString(app.Run(Module + function, drawing, input.Length > 0 ? inputPath : "",
 					outputPath, cancelPath)) ?? "";
 			cancellation.ThrowIfCancellationRequested();
 			// Any reply other than exactly "OK" is a failure, and the reply text is kept as the
@@ -87,7 +87,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 		{
 			if (app != null)
 			{
-				frame = ((dynamic)app).Frame;
+				frame = app.Frame;
 				((dynamic)frame!).CloseProgressBox();
 			}
 		}
@@ -111,7 +111,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 	private static string Hash(string text) =>
 		Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
-	private static string PostHash(string file)
+	private static string FileHash(string file)
 	{
 		if (string.IsNullOrWhiteSpace(file)) return "";
 		// The open share flags let the file be hashed while another process holds it open for
@@ -123,7 +123,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 
 	private static string TryDrawingHash(string file)
 	{
-		try { return PostHash(file); }
+		try { return FileHash(file); }
 		catch (IOException ex) when ((ex.HResult & 0xffff) is 32 or 33) { return ""; }
 	}
 

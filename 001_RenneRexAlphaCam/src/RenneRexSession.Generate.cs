@@ -40,12 +40,11 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             BringCamForward();
             if(app is null||drawing is null)throw new PlanException("CamDisconnected");
             UseSelectedPost(expected);
-            dynamic t=drawing!;
-            string postPath=Convert.ToString(((dynamic)app).PostFileName) ?? "";
+            string postPath=Convert.ToString(app.PostFileName) ?? "";
             // The post is checked by path and hash both before applying and after generating, so
             // output made by a changed post is never returned.
             if(!SameFile(postPath,expected.ActivePost)||
-               PostHash(postPath)!=expected.PostSha256)throw new PlanException("PostChanged");
+               FileHash(postPath)!=expected.PostSha256)throw new PlanException("PostChanged");
 
             Directory.CreateDirectory(staging);
             progress?.Report("Applying");
@@ -53,7 +52,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             cancellation.ThrowIfCancellationRequested();
 
             string nativePath=Path.Combine(staging,Path.GetFileName(document.Source!.SourcePath));
-            t.SaveAs(nativePath);
+            drawing.SaveAs(nativePath);
 
             string ncPath=Path.Combine(staging,"nc");
             Directory.CreateDirectory(ncPath);
@@ -61,33 +60,33 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
                 TimeEstimate.Extension(ncExtension));
             progress?.Report("GeneratingNc");
             cancellation.ThrowIfCancellationRequested();
-            t.OutputNC(outFile,0,false);
+            drawing.OutputNC(outFile,0,false);
             // A nonzero status means output failed even when OutputNC itself did not throw.
-            if((int)t.OutputNCStatus!=0)throw new PlanException("NcFailed");
+            if((int)drawing.OutputNCStatus!=0)throw new PlanException("NcFailed");
             cancellation.ThrowIfCancellationRequested();
 
             progress?.Report("VerifyingPostOutput");
-            if(Convert.ToString(((dynamic)app).Run(Module+"SirayiDogrula",t))!="OK")
+            if(Convert.ToString(app.Run(Module+"SirayiDogrula",drawing))!="OK")
                 throw new PlanException("PostChangedOrder");
-            if(Convert.ToString(((dynamic)app).PostFileName)!=postPath||
-               PostHash(postPath)!=expected.PostSha256)throw new PlanException("PostChanged");
+            if(Convert.ToString(app.PostFileName)!=postPath||
+               FileHash(postPath)!=expected.PostSha256)throw new PlanException("PostChanged");
             // Saved a second time so the native file holds the state left after output and the
             // order check.
-            t.SaveAs(nativePath);
+            drawing.SaveAs(nativePath);
 
             string[] generatedParts=Directory.GetFiles(ncPath,"*",SearchOption.AllDirectories);
             // Any empty file counts as failed output, not only a missing set.
             if(generatedParts.Length==0||generatedParts.Any(f=>new FileInfo(f).Length==0))
                 throw new PlanException("EmptyOutput");
             progress?.Report("ReadingNcTimes");
-            var native=document.Paths.ToDictionary(p=>p.Id);
+            var pathsById=document.Paths.ToDictionary(p=>p.Id);
             // Keeps the selection order; an id absent from Paths throws KeyNotFoundException.
-            var parsed=document.Selection.Order.Select(id=>native[id]).ToArray();
-            var seconds=ReadBaselineTimes(parsed,Run("SureleriAktar","",cancellation))
+            var selectedPaths=document.Selection.Order.Select(id=>pathsById[id]).ToArray();
+            var seconds=ReadBaselineTimes(selectedPaths,Run("SureleriAktar","",cancellation))
                 .ToDictionary(p=>p.Id,p=>p.NativeSeconds);
 
             // Saved under a fixed name before the drawing is released.
-            t.SaveAs(Path.Combine(staging,"parking.ard"));
+            drawing.SaveAs(Path.Combine(staging,"parking.ard"));
             ReleaseDrawing();
             progress?.Report("NcReadyForReview");
             return new NativeGenerationResult([nativePath,..generatedParts],seconds);

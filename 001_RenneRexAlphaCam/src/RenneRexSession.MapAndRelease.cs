@@ -10,25 +10,25 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
     static SessionDocument Map(JsonElement data, SourceSnapshot source)
     {
         var sheets = JsonSerializer.Deserialize<SheetRecord[]>(data.GetProperty("Sheets"), DocumentStore.Json) ?? [];
-        var tools = new List<ToolPathRecord>();
+        var paths = new List<ToolPathRecord>();
         var geometry = new List<PathGeometry>();
         var block = 0;
-        var lastSheet = "";
-        var firstPaths = new Dictionary<string, string>();
+        var lastBlockKey = "";
+        var previousInPacket = new Dictionary<string, string>();
         foreach (var item in data.GetProperty("Yollar").EnumerateArray())
         {
-            var source1 = item.GetProperty("Indeks").GetInt32();
-            var id = "path-" + source1;
+            var exportIndex = item.GetProperty("Indeks").GetInt32();
+            var id = "path-" + exportIndex;
             var attributes = item.GetProperty("Oznitelikler");
             var sheet = attributes.GetProperty("SheetId").GetString() ?? "";
-            var next = attributes.GetProperty("PlacementId").GetString() ?? "";
+            var placementId = attributes.GetProperty("PlacementId").GetString() ?? "";
             // A path must name a sheet listed under Sheets and carry a non-empty placement id;
             // otherwise the whole mapping fails.
-            if (!sheets.Any(s => s.Id == sheet) || next.Length == 0)
-                throw new PlanException("AmbiguousMetadata", null);
+            if (!sheets.Any(s => s.Id == sheet) || placementId.Length == 0)
+                throw new PlanException("AmbiguousMetadata");
             // Tool name, tool number and offset number joined with "|" form the tool-operation
             // key; a null name becomes an empty segment.
-            var takımOperasyonu = string.Join("|", new object?[]
+            var toolIdentity = string.Join("|", new object?[]
             {
                 item.GetProperty("Takim").GetString(),
                 item.GetProperty("TakimNo").GetInt32(),
@@ -36,31 +36,31 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             });
             var operationOrderEditable = item.GetProperty("OrderEditable").GetBoolean();
             var startEditable = item.GetProperty("StartEditable").GetBoolean();
-            var cycle = sheet + "|" + takımOperasyonu;
+            var blockKey = sheet + "|" + toolIdentity;
             var fixedPos = item.GetProperty("SabitSiraDestekli").GetBoolean();
             // A new machining block starts whenever sheet or tool operation changes, and every
             // path whose order is not editable gets a block of its own.
-            if (cycle != lastSheet || !operationOrderEditable) block++;
-            var placement = "block-" + block;
+            if (blockKey != lastBlockKey || !operationOrderEditable) block++;
+            var blockId = "block-" + block;
             // Clearing the key after a non-editable path means the next path always opens a fresh
             // block, even if its sheet and tool match.
-            lastSheet = operationOrderEditable ? cycle : "";
-            var x = item.GetProperty("Ozet");
-            var entry = Point(x.GetProperty("Giris"));
-            var exit = Point(x.GetProperty("Cikis"));
-            var start = Point(x.GetProperty("Baslangic"));
-            var contour = x.GetProperty("Kontur").EnumerateArray().Select(Point).ToArray();
+            lastBlockKey = operationOrderEditable ? blockKey : "";
+            var summary = item.GetProperty("Ozet");
+            var entry = Point(summary.GetProperty("Giris"));
+            var exit = Point(summary.GetProperty("Cikis"));
+            var start = Point(summary.GetProperty("Baslangic"));
+            var contour = summary.GetProperty("Kontur").EnumerateArray().Select(Point).ToArray();
             var options = new List<StartOption> { new("original", entry, exit, start) };
             var capability = StartCapability.Fixed;
             var closed = item.GetProperty("Kapali").GetBoolean();
             var tercih = "NO_CHANGE";
-            var edges = JsonSerializer.Deserialize<List<KesimKenari>>(x.GetProperty("Kenarlar"), DocumentStore.Json)
+            var edges = JsonSerializer.Deserialize<List<KesimKenari>>(summary.GetProperty("Kenarlar"), DocumentStore.Json)
                 ?? new List<KesimKenari>();
-            var leadTadi = item.GetProperty("Mill").GetProperty("Lead");
-            var leadYonetimModu = leadTadi.ValueKind == JsonValueKind.Object
-                && leadTadi.GetProperty("AllowManual").GetBoolean();
-            var girisCikisSabit = x.GetProperty("GirisCikisVar").GetBoolean()
-                && leadTadi.ValueKind != JsonValueKind.Object;
+            var lead = item.GetProperty("Mill").GetProperty("Lead");
+            var leadYonetimModu = lead.ValueKind == JsonValueKind.Object
+                && lead.GetProperty("AllowManual").GetBoolean();
+            var girisCikisSabit = summary.GetProperty("GirisCikisVar").GetBoolean()
+                && lead.ValueKind != JsonValueKind.Object;
             // Start points are only offered when the lead is neither manually managed nor fixed by
             // an exported entry/exit without a lead object.
             var kesimNoktasiEmniyetli = !leadYonetimModu && !girisCikisSabit;
@@ -117,40 +117,40 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
                     options.Add(new StartOption("reverse", exit, entry, exit));
                 }
             }
-            var t = item.GetProperty("Sure").GetProperty("AlphaCamSaniye");
+            var time = item.GetProperty("Sure").GetProperty("AlphaCamSaniye");
             // A missing or non-numeric time becomes null, not zero.
-            double? tm = t.ValueKind == JsonValueKind.Number ? t.GetDouble() : null;
+            double? nativeSeconds = time.ValueKind == JsonValueKind.Number ? time.GetDouble() : null;
             var operation = item.GetProperty("Operasyon").GetInt32();
-            var fixedKey = fixedPos ? operation + "|" + next : "";
+            var fixedKey = fixedPos ? operation + "|" + placementId : "";
             // Fixed-position paths sharing operation and placement are chained: each records the
             // id of the previous such path, and the first records none.
-            var fixedPrev = fixedPos && firstPaths.TryGetValue(fixedKey, out var prior)
+            var fixedPrev = fixedPos && previousInPacket.TryGetValue(fixedKey, out var prior)
                 ? new[] { prior } : Array.Empty<string>();
-            if (fixedPos) firstPaths[fixedKey] = id;
-            var editableLead = item.TryGetProperty("EbatTercihi", out var ebatManuel) && !string.IsNullOrWhiteSpace(ebatManuel.GetString());
-            var ebatKaynak = editableLead
+            if (fixedPos) previousInPacket[fixedKey] = id;
+            var isSizing = item.TryGetProperty("EbatTercihi", out var ebatManuel) && !string.IsNullOrWhiteSpace(ebatManuel.GetString());
+            var ebatKaynak = isSizing
                 ? "SymeVo"
-                : item.TryGetProperty("PelmenexEbat", out var v2) && v2.GetBoolean()
+                : item.TryGetProperty("PelmenexEbat", out var pelmenex) && pelmenex.GetBoolean()
                     ? "Pelmenex" : "";
             var sizing = item.TryGetProperty("EbatBilgisi", out var ebatBilgisi)
                 ? JsonSerializer.Deserialize<SizingEvidence>(ebatBilgisi, DocumentStore.Json) : null;
-            tools.Add(new ToolPathRecord(id, sheet, next, takımOperasyonu, placement,
+            paths.Add(new ToolPathRecord(id, sheet, placementId, toolIdentity, blockId,
                 Hash(item.GetProperty("Mill").GetRawText()), capability, "original", options,
-                fixedPrev, tm, operation, fixedPos, fixedKey, tercih,
-                operationOrderEditable, editableLead,
+                fixedPrev, nativeSeconds, operation, fixedPos, fixedKey, tercih,
+                operationOrderEditable, isSizing,
                 sizing, ebatKaynak));
             var runs = item.TryGetProperty("KesimCizgileri", out var runsText)
                 ? runsText.EnumerateArray().Select(run => (IReadOnlyList<PointMm>)run.EnumerateArray().Select(Point).ToArray()).ToArray() : null;
-            geometry.Add(new(id, attributes.GetProperty("Name").GetString() ?? next, contour, runs));
+            geometry.Add(new(id, attributes.GetProperty("Name").GetString() ?? placementId, contour, runs));
         }
         // The initial selection takes every path in export order with no start overrides, and it
         // is validated before the document is built.
-        var selection = new PlanSelection(tools.Select(p => p.Id).ToArray(), new Dictionary<string, string>());
-        PlanValidator.Validate(tools, selection);
-        var placementOutlinesJson = data.TryGetProperty("PlacementOutlines", out var pot) ? JsonSerializer.Deserialize<PlacementOutline[]>(pot, DocumentStore.Json) : null;
+        var selection = new PlanSelection(paths.Select(p => p.Id).ToArray(), new Dictionary<string, string>());
+        PlanValidator.Validate(paths, selection);
+        var placementOutlines = data.TryGetProperty("PlacementOutlines", out var outlines) ? JsonSerializer.Deserialize<PlacementOutline[]>(outlines, DocumentStore.Json) : null;
         // The same selection is passed as both the initial and the current selection.
-        return new SessionDocument(1, source, sheets, tools, geometry, selection, selection, DateTime.UtcNow, false, null, "", null, false, "", "", "", "", "", null,
-            placementOutlinesJson);
+        return new SessionDocument(1, source, sheets, paths, geometry, selection, selection, DateTime.UtcNow, false, null, "", null, false, "", "", "", "", "", null,
+            placementOutlines);
     }
     void ReleaseDrawing()
     {
@@ -170,8 +170,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             {
                 // The shutdown macro runs only while the bridge is marked available; COM or binder
                 // failures are ignored so the release below still happens.
-                try { dynamic alpha = app; alpha.Run(Module + "Bitir"); }
-                catch (Exception x) when (x is COMException or InvalidCastException) { }
+                try { app.Run(Module + "Bitir"); }
+                catch (Exception error) when (error is COMException or InvalidCastException) { }
             }
         }
         finally

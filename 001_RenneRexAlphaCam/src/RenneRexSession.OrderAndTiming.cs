@@ -29,7 +29,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable
    progress?.Report("OrderingTools");
    Run("TakimSirala",JsonSerializer.Serialize(new{Takimlar=settings.ToolOrder.OrderBy(t=>t.Rank)},DocumentStore.Json),cancellation);
    cancellation.ThrowIfCancellationRequested();
-   dynamic documentObject=drawing!;documentObject.SaveAs(workingFile);documentObject.Redraw();
+   drawing!.SaveAs(workingFile);drawing.Redraw();
    payload=Run("VerileriAktar","",cancellation);
    SessionDocument ordered=Map(payload,document.Source);
    CapturePreparedSnapshot();
@@ -49,14 +49,12 @@ public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable
  }
  CamTimingParameters ReadTimingParameters()
  {
-  dynamic camApp=app!;
-  object postObject=camApp.PostConfigure;
+  object postObject=app!.PostConfigure;
   try
   {
    dynamic post=postObject;
-   string file=Convert.ToString(camApp.PostFileName)??"";
-   string marker=PostHash(file);
-   return new CamTimingParameters(file,marker,(double)post.RapidXYSpeed,(double)post.RapidZSpeed,(double)post.ToolChangeTime);
+   string file=Convert.ToString(app.PostFileName)??"";
+   return new CamTimingParameters(file,FileHash(file),(double)post.RapidXYSpeed,(double)post.RapidZSpeed,(double)post.ToolChangeTime);
   }
   finally{if(Marshal.IsComObject(postObject))Marshal.ReleaseComObject(postObject);}
  }
@@ -73,18 +71,18 @@ public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable
    if(document.TimingParameters==parameters&&document.TimingPostPath==selected.ActivePost&&document.TimingPostSha256==selected.PostSha256)return document;
    // The baseline drawing must still exist and match its recorded hash. Otherwise the baseline
    // times would describe a different file.
-   if(!File.Exists(document.TimingBaselinePath)||PostHash(document.TimingBaselinePath)!=document.TimingBaselineSha256)throw new PlanException("RefreshEngineData");
+   if(!File.Exists(document.TimingBaselinePath)||FileHash(document.TimingBaselinePath)!=document.TimingBaselineSha256)throw new PlanException("RefreshEngineData");
    EnsureBridge();workingFile=document.Source.WorkingPath;
    ToolPathRecord[] baseline;
    try
    {
     ReleaseDrawing();
-    drawing=((dynamic)app!).OpenTempDrawing(document.TimingBaselinePath);
+    drawing=app!.OpenTempDrawing(document.TimingBaselinePath);
     baseline=ReadBaselineTimes(document.OriginalPaths??document.Paths,Run("SureleriAktar","",cancellation));
-    if(PostHash(selected.ActivePost)!=selected.PostSha256)throw new PlanException("PostChanged");
+    if(FileHash(selected.ActivePost)!=selected.PostSha256)throw new PlanException("PostChanged");
    }
    // The baseline drawing is finished and the working drawing opened again, as after measuring.
-   finally{((dynamic)app!).Run(Module+"Bitir");ReleaseDrawing();ReloadWorkingDrawing();}
+   finally{app!.Run(Module+"Bitir");ReleaseDrawing();ReloadWorkingDrawing();}
    return document with{OriginalPaths=baseline,TimingParameters=parameters,AppliedTimes=null,TimingPostPath=selected.ActivePost,
     TimingPostSha256=selected.PostSha256};
   },cancellation);
@@ -92,7 +90,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable
  public async Task<SessionDocument> CompareNativeTimesAsync(SessionDocument document,CamContext selected,IProgress<string>? progress,CancellationToken cancellation=default)
  {
   if(document.Source==null||document.IsDemo)throw new PlanException("ArdRequired");
-  if(!File.Exists(document.TimingBaselinePath)||PostHash(document.TimingBaselinePath)!=document.TimingBaselineSha256)
+  if(!File.Exists(document.TimingBaselinePath)||FileHash(document.TimingBaselinePath)!=document.TimingBaselineSha256)
    throw new PlanException("RefreshEngineData");
   PlanValidator.Validate(document.Paths,document.Selection);
   await document.Source.VerifySourceAsync(cancellation);await ConnectAsync(cancellation);
@@ -124,23 +122,23 @@ public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable
     else
     {
      progress?.Report("MeasuringOriginalCam");
-     ReleaseDrawing();drawing=((dynamic)app!).OpenTempDrawing(document.TimingBaselinePath);
+     ReleaseDrawing();drawing=app!.OpenTempDrawing(document.TimingBaselinePath);
      UseSelectedPost(selected);
      JsonElement originalTimings=Run("SureleriAktar","",cancellation);
      nativeOriginalTimes=ReadBaselineTimes(baseline,originalTimings);
     }
     // The post file is rehashed after measuring, so the times are rejected if the post changed
     // while they were being taken.
-    if(PostHash(selected.ActivePost)!=selected.PostSha256)throw new PlanException("PostChanged");
+    if(FileHash(selected.ActivePost)!=selected.PostSha256)throw new PlanException("PostChanged");
    }
    finally
    {
-    ((dynamic)app!).Run(Module+"Bitir");ReleaseDrawing();
+    app!.Run(Module+"Bitir");ReleaseDrawing();
     workingFile=document.Source.WorkingPath;
     // Hashing the working file before and after measuring proves that measuring the original
     // drawing did not overwrite the optimised working copy. Any difference aborts rather than
     // keeping a silently changed drawing.
-    if(hashBeforeMeasurement.Length>0&&PostHash(workingFile)!=hashBeforeMeasurement)throw new PlanException("WorkingCopyChanged");
+    if(hashBeforeMeasurement.Length>0&&FileHash(workingFile)!=hashBeforeMeasurement)throw new PlanException("WorkingCopyChanged");
     // This puts the optimised export back in payload, because the baseline run replaced the open
     // drawing. Later fast-path checks compare against this payload.
     ReloadWorkingDrawing();UseSelectedPost(selected);payload=optimized;

@@ -79,7 +79,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession
             // whatever post the drawing already has.
             if (!string.IsNullOrWhiteSpace(settings.PostFilePath))
                 UseSelectedPost(new CamContext(workingFile, workingFile, settings.PostFilePath,
-                    false, PostHash(settings.PostFilePath)));
+                    false, FileHash(settings.PostFilePath)));
             string result = app.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null,
                 app, new object?[] { Module + "SureDogrulama", drawing })?.ToString() ?? "";
             // The macro returns a string starting with "ERROR|" instead of JSON on failure; it is
@@ -120,11 +120,11 @@ public sealed partial class RenneRexSession : IAlphaCamSession
             EnsureBridge();
             var opened = app!.GetType().InvokeMember(
                 "ActiveDrawing", System.Reflection.BindingFlags.GetProperty, null, app, null);
-            var opened_path = Convert.ToString(opened!.GetType().InvokeMember(
+            var openedPath = Convert.ToString(opened!.GetType().InvokeMember(
                 "FullName", System.Reflection.BindingFlags.GetProperty, null, opened, null)) ?? "";
             // Either path counts as a match, so a drawing already reopened from the working copy
             // is accepted as the same source as the original file.
-            bool sameSource = SameFile(opened_path, source.SourcePath) || SameFile(opened_path, source.WorkingPath);
+            bool sameSource = SameFile(openedPath, source.SourcePath) || SameFile(openedPath, source.WorkingPath);
             if (!sameSource)
             {
                 // The drawing is not kept on this path, so its COM reference is released here
@@ -152,14 +152,14 @@ public sealed partial class RenneRexSession : IAlphaCamSession
                 drawing, new object[] { workingFile });
             if (!string.IsNullOrWhiteSpace(settings.PostFilePath))
                 UseSelectedPost(new CamContext(workingFile, workingFile, settings.PostFilePath,
-                    false, PostHash(settings.PostFilePath)));
+                    false, FileHash(settings.PostFilePath)));
             var timing = ReadTimingParameters();
             progress?.Report("Exporting");
             var document = Run("VerileriAktar","",cancellation);
             var mapped = Map(document, source);
             payload = document;
             CapturePreparedSnapshot();
-            return mapped with { OriginalPaths = mapped.Paths, NativeDocumentToken = NativeHash(payload), TimingBaselinePath = baselineFile, TimingBaselineSha256 = PostHash(baselineFile), TimingParameters = timing, TimingPostPath = timing.PostPath, TimingPostSha256 = timing.PostSha256 };
+            return mapped with { OriginalPaths = mapped.Paths, NativeDocumentToken = NativeHash(payload), TimingBaselinePath = baselineFile, TimingBaselineSha256 = FileHash(baselineFile), TimingParameters = timing, TimingPostPath = timing.PostPath, TimingPostSha256 = timing.PostSha256 };
         }, cancellation);
         // The source is verified again after the CAM work, so a source that changed during
         // preparation fails here instead of reaching sizing.

@@ -35,9 +35,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 				{
 					geometries = active.Geometries;
 					toolPaths = active.ToolPaths;
-					var geometryCount = Convert.ToInt32(((dynamic)geometries!).Count);
-					if (geometryCount > 0 || Convert.ToInt32(((dynamic)toolPaths!).Count) > 0)
-						throw new PlanException("CamDrawingUnsaved", null);
+					if (Convert.ToInt32(((dynamic)geometries!).Count) > 0 || Convert.ToInt32(((dynamic)toolPaths!).Count) > 0)
+						throw new PlanException("CamDrawingUnsaved");
 				}
 				finally
 				{
@@ -49,7 +48,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 			drawing = app.OpenDrawing(workingFile);
 			// A null result or a different path counts as failure.
 			if (drawing is null || !SameFile(System.Convert.ToString(drawing.FullName) ?? "", workingFile!))
-				throw new PlanException("WrongDrawing", null);
+				throw new PlanException("WrongDrawing");
 		}
 		finally
 		{

@@ -37,13 +37,13 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             {
                 // Cancellation is honoured between files, so tools already read are discarded when
                 // it fires.
-                cancellation.ThrowIfCancellationRequested(); dynamic d = null;
+                cancellation.ThrowIfCancellationRequested(); dynamic tool = null;
                 try
                 {
-                    d = app.OpenTool(f);
-                    if (d == null) throw new PlanException("ToolFileFailed", Path.GetFileName(f));
-                    string name = Convert.ToString(d.Name) ?? "";
-                    int number = Convert.ToInt32(d.Number), offset = Convert.ToInt32(d.OffsetNumber);
+                    tool = app.OpenTool(f);
+                    if (tool == null) throw new PlanException("ToolFileFailed", Path.GetFileName(f));
+                    string name = Convert.ToString(tool.Name) ?? "";
+                    int number = Convert.ToInt32(tool.Number), offset = Convert.ToInt32(tool.OffsetNumber);
                     if (string.IsNullOrWhiteSpace(name) || number < 0 || offset < 0)
                         throw new PlanException("ToolFileFailed", Path.GetFileName(f));
                     // A tool is skipped only when name, number and offset all match an earlier
@@ -55,9 +55,9 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
                 {
                     throw new PlanException("ToolFileFailed", Path.GetFileName(f) + ": " + e.Message);
                 }
-                finally { if (d != null && Marshal.IsComObject(d)) Marshal.ReleaseComObject(d); }
+                finally { if (tool != null && Marshal.IsComObject(tool)) Marshal.ReleaseComObject(tool); }
             }
-            return (IReadOnlyList<ToolRule>)list;
+            return list;
         }, cancellation);
     }
 
@@ -73,7 +73,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             {
                 object activeObject = null;
                 var target = drawing
-                    ?? (object)(activeObject = app.ActiveDrawing);
+                    ?? (activeObject = app.ActiveDrawing);
                 try { json = Convert.ToString(app.Run(Module + "TakimListesi", target)) ?? ""; }
                 finally
                 {
@@ -101,12 +101,12 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         CancellationToken cancellation = default) => Invoke(() =>
     {
         if (app == null) throw new PlanException("CamDisconnected");
-        dynamic d = app.ActiveDrawing;
+        dynamic activeDrawing = app.ActiveDrawing;
         try
         {
-            string path = Convert.ToString(d.FullName) ?? "";
-            return (path, (bool)d.Modified);
+            string path = Convert.ToString(activeDrawing.FullName) ?? "";
+            return (path, (bool)activeDrawing.Modified);
         }
-        finally { if (Marshal.IsComObject(d)) Marshal.ReleaseComObject(d); }
+        finally { if (Marshal.IsComObject(activeDrawing)) Marshal.ReleaseComObject(activeDrawing); }
     }, cancellation);
 }

@@ -40,15 +40,15 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
     bool BridgeLoaded()
     {
         object? vbe = null;
-        object? project = null;
+        object? projects = null;
         try
         {
             vbe = app!.VBE;
-            project = ((dynamic)vbe).VBProjects;
-            int count = Convert.ToInt32(((dynamic)project).Count);
+            projects = ((dynamic)vbe).VBProjects;
+            int count = Convert.ToInt32(((dynamic)projects).Count);
             for (int i = 1; i <= count; i++)
             {
-                object item = ((dynamic)project).Item(i);
+                object item = ((dynamic)projects).Item(i);
                 // Project names are matched ignoring case; each item is released whether or not it
                 // matches.
                 try { if (string.Equals(Convert.ToString(((dynamic)item).Name), RenneRexBridge.Descriptor.ProjectName, StringComparison.OrdinalIgnoreCase)) return true; }
@@ -58,7 +58,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         }
         finally
         {
-            if (project is not null && Marshal.IsComObject(project)) Marshal.ReleaseComObject(project);
+            if (projects is not null && Marshal.IsComObject(projects)) Marshal.ReleaseComObject(projects);
             if (vbe is not null && Marshal.IsComObject(vbe)) Marshal.ReleaseComObject(vbe);
         }
     }

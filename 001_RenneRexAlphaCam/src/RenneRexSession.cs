@@ -54,8 +54,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 
     public async Task<string> ConnectAsync(CancellationToken cancellation = default)
     {
-        var session = await Invoke(TryConnect, cancellation);
-        if (session is not null) return session;
+        var post = await Invoke(TryConnect, cancellation);
+        if (post is not null) return post;
         await Invoke(() =>
         {
             AlphaCamLauncher.StartIfStopped();
@@ -67,8 +67,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         while (DateTime.UtcNow < deadline)
         {
             await Task.Delay(500, cancellation);
-            session = await Invoke(TryConnect, cancellation);
-            if (session is not null) return session;
+            post = await Invoke(TryConnect, cancellation);
+            if (post is not null) return post;
         }
         throw new PlanException("CamStartupTimeout");
     }
@@ -88,8 +88,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         {
             // RPC_E_CALL_REJECTED and RPC_E_SERVERCALL_RETRYLATER mean the application is busy or
             // still starting, so the caller retries later and keeps the same app reference.
-            if (app is null || !(bool)((dynamic)app).Initialised) return null;
-            return Convert.ToString(((dynamic)app).PostFileName) ?? "";
+            if (app is null || !(bool)app.Initialised) return null;
+            return Convert.ToString(app.PostFileName) ?? "";
         }
         catch (COMException exception) when (exception.HResult is unchecked((int)0x80010001) or unchecked((int)0x8001010A))
         {
@@ -109,9 +109,9 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
     public Task<CamContext> InspectAsync(CancellationToken cancellation = default) => Invoke(() =>
     {
         if (app is null) throw new PlanException("CamDisconnected");
-        string post = Convert.ToString(((dynamic)app).PostFileName) ?? "";
+        string post = Convert.ToString(app.PostFileName) ?? "";
         // The working file fills both path fields and stays empty until a file is prepared.
-        return new CamContext(workingFile, workingFile, post, false, PostHash(post));
+        return new CamContext(workingFile, workingFile, post, false, FileHash(post));
     }, cancellation);
 
     public async Task<CamContext> InspectPostAsync(string postFile, CancellationToken cancellation = default)
@@ -123,7 +123,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
             if (string.IsNullOrWhiteSpace(postFile)) throw new PlanException("PostRequired");
             var post = Path.GetFullPath(postFile);
             if (!File.Exists(post)) throw new PlanException("PostRequired");
-            return new CamContext(workingFile, workingFile, post, false, PostHash(post));
+            return new CamContext(workingFile, workingFile, post, false, FileHash(post));
         }, cancellation);
     }
 
@@ -139,14 +139,14 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         if (string.IsNullOrWhiteSpace(selected.ActivePost) || !File.Exists(selected.ActivePost)) throw new PlanException("PostRequired");
         // The file must still match the hash captured at inspection, so a post edited in between
         // is refused rather than selected.
-        if (PostHash(selected.ActivePost) != selected.PostSha256) throw new PlanException("PostChanged");
-        string current = Convert.ToString(((dynamic)app).PostFileName) ?? "";
+        if (FileHash(selected.ActivePost) != selected.PostSha256) throw new PlanException("PostChanged");
+        string current = Convert.ToString(app.PostFileName) ?? "";
         // If the same file with the same content is already active, SelectPost is skipped.
-        if (SameFile(current, selected.ActivePost) && PostHash(current) == selected.PostSha256)
+        if (SameFile(current, selected.ActivePost) && FileHash(current) == selected.PostSha256)
             return;
         try
         {
-            ((dynamic)app).SelectPost(selected.ActivePost);
+            app.SelectPost(selected.ActivePost);
         }
         catch (COMException exception)
         {
@@ -154,8 +154,8 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         }
         // The application is read back after selection, because SelectPost returning without an
         // exception does not prove the switch happened.
-        current = Convert.ToString(((dynamic)app).PostFileName) ?? "";
-        if (!SameFile(current, selected.ActivePost) || PostHash(current) != selected.PostSha256)
+        current = Convert.ToString(app.PostFileName) ?? "";
+        if (!SameFile(current, selected.ActivePost) || FileHash(current) != selected.PostSha256)
             throw new PlanException("PostSelectionFailed");
     }
 
