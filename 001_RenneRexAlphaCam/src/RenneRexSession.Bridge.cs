@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.CSharp.RuntimeBinder;
 using RenneRex.Core;
 
 namespace RenneRex.AlphaCam;

@@ -1,8 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
-using System.Collections.Concurrent;
-using System.Linq.Expressions;
-using System.Reflection;
-using System.Runtime;
 using System.Text.Json;
 
 using RenneRex.Core;

@@ -2,7 +2,6 @@ using RenneRex.Core;
 using RenneRex.Core.CoverEngine;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Threading;
 using System.Windows.Threading;
 namespace RenneRex.AlphaCam;
 public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable

@@ -1,10 +1,5 @@
-using Microsoft.Win32;
 using RenneRex.Core;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 namespace RenneRex.AlphaCam;
 public sealed partial class RenneRexSession : IAlphaCamSession,IDisposable

@@ -1,10 +1,5 @@
-using System;
-using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using RenneRex.Core;
 
 namespace RenneRex.AlphaCam;

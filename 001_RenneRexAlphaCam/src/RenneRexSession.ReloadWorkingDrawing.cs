@@ -1,11 +1,6 @@
 #nullable disable
 
-using System;
-using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using RenneRex.Core;
 
 namespace RenneRex.AlphaCam;

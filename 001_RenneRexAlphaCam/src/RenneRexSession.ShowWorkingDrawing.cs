@@ -1,5 +1,3 @@
-using System;
-using System.Text.Json;
 using RenneRex.Core;
 namespace RenneRex.AlphaCam;
 
