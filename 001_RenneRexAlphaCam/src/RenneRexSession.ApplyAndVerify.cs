@@ -13,7 +13,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
     {
         var temporary = Path.Combine(Path.GetDirectoryName(workingFile)!, "prepared-" + Guid.NewGuid().ToString("N") + ".ard");
         drawing!.SaveAs(temporary);
-        drawing!.SaveAs(workingFile!);
+        drawing!.SaveAs(workingFile);
         preparedWorkingPath = workingFile;
         preparedFilePath = temporary;
         preparedFileHash = FileHash(temporary);
@@ -145,15 +145,15 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
         var index = document.Paths.Select((p, i) => (p.Id, i)).ToDictionary(x => x.Id, x => x.i);
         var selected = document.Selection.Order.Select(id =>
         {
-            var item = document.Paths[index[id]]; var row = rows[index[id]]; var final = row.GetProperty("Ozet");
+            var item = document.Paths[index[id]]; var row = rows[index[id]]; var summary = row.GetProperty("Ozet");
             var programmed = item.Starts.Single(s => s.Id == item.OriginalStartId);
-            var apply = item.Starts.Single(s => s.Id == (document.Selection.Starts.GetValueOrDefault(id) ?? item.OriginalStartId));
+            var chosen = item.Starts.Single(s => s.Id == (document.Selection.Starts.GetValueOrDefault(id) ?? item.OriginalStartId));
             var change = item.StartCapability == StartCapability.Fixed ? "NO_CHANGE" :
                 item.StartPreference.Length > 0 ? item.StartPreference : item.StartCapability == StartCapability.OpenEnds ? "OPEN_END" : "CORNER";
             var replacements = item.Starts.Select(start => start.Position ?? start.Entry);
             return new { Id = id, Index = index[id], Operation = row.GetProperty("Operasyon").GetInt32(), Tool = row.GetProperty("Takim").GetString()!,
                 Fixed = row.GetProperty("SabitSiraDestekli").GetBoolean(), Change = change, replacements,
-                Start = final.GetProperty("Baslangic"), Entry = apply.Position ?? apply.Entry, Exit = programmed.Exit, Reversed = false };
+                Start = summary.GetProperty("Baslangic"), Entry = chosen.Position ?? chosen.Entry, Exit = programmed.Exit, Reversed = false };
         }).ToArray();
         // Only paths whose position or start differs from the original are sent as changes.
         var changed = selected.Where(path => document.Selection.Order[path.Index] != path.Id ||

@@ -150,9 +150,9 @@ public sealed partial class RenneRexSession : IAlphaCamSession
                     false, FileHash(settings.PostFilePath)));
             var timing = ReadTimingParameters();
             progress?.Report("Exporting");
-            var document = Run("VerileriAktar","",cancellation);
-            var mapped = Map(document, source);
-            payload = document;
+            var export = Run("VerileriAktar","",cancellation);
+            var mapped = Map(export, source);
+            payload = export;
             CapturePreparedSnapshot();
             return mapped with { OriginalPaths = mapped.Paths, NativeDocumentToken = NativeHash(payload), TimingBaselinePath = baselineFile, TimingBaselineSha256 = FileHash(baselineFile), TimingParameters = timing, TimingPostPath = timing.PostPath, TimingPostSha256 = timing.PostSha256 };
         }, cancellation);

@@ -45,7 +45,7 @@ public sealed partial class RenneRexSession : IAlphaCamSession, IDisposable
 			ReleaseDrawing();
 			drawing = app.OpenDrawing(workingFile);
 			// A null result or a different path counts as failure.
-			if (drawing is null || !SameFile(System.Convert.ToString(drawing.FullName) ?? "", workingFile!))
+			if (drawing is null || !SameFile(System.Convert.ToString(drawing.FullName) ?? "", workingFile))
 				throw new PlanException("WrongDrawing");
 		}
 		finally
