@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using Licensing;
 using RenneRex.Core;
@@ -72,8 +67,8 @@ public static class DemoDocument
 {
     public static SessionDocument Create()
     {
-        var tools = new List<ToolPathRecord>();
-        var paths = new List<PathGeometry>();
+        var paths = new List<ToolPathRecord>();
+        var geometry = new List<PathGeometry>();
         var sheets = new[] { new SheetRecord(d.x9RP, d.x9Re, 2800, 2070, 0, 0), new SheetRecord(d.x9Rs, d.x9Rt, 2800, 2070, 0, 0) };
         foreach (var sheet in sheets)
         {
@@ -89,13 +84,13 @@ public static class DemoDocument
                 // Only the four distinct corners become start options; the closing point is left
                 // out.
                 var options = pts.Take(4).Select((p, i) => new StartOption(i == 0 ? d.x9Rv : d.x9Rw + i, p, p)).ToArray();
-                tools.Add(new ToolPathRecord(id, sheet.Id, id, d.x9Rx, sheet.Id, d.x9Ry, StartCapability.ClosedCandidates, d.x9Rv, options, Array.Empty<string>(), 45 + k, 0, false, string.Empty, string.Empty, true, true, null, string.Empty));
-                paths.Add(new PathGeometry(id, d.x9Rz + (k + 1), pts));
+                paths.Add(new ToolPathRecord(id, sheet.Id, id, d.x9Rx, sheet.Id, d.x9Ry, StartCapability.ClosedCandidates, d.x9Rv, options, Array.Empty<string>(), 45 + k, 0, false, string.Empty, string.Empty, true, true, null, string.Empty));
+                geometry.Add(new PathGeometry(id, d.x9Rz + (k + 1), pts));
             }
         }
         // The same selection is passed twice to the document.
-        var selection = new PlanSelection(tools.Select(p => p.Id).ToArray(), new Dictionary<string, string>());
-        return new SessionDocument(1, null, sheets, tools, paths, selection, selection, DateTime.UtcNow, true);
+        var selection = new PlanSelection(paths.Select(p => p.Id).ToArray(), new Dictionary<string, string>());
+        return new SessionDocument(1, null, sheets, paths, geometry, selection, selection, DateTime.UtcNow, true);
     }
 }
 

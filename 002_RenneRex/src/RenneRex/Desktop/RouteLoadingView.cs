@@ -23,7 +23,7 @@ public sealed class RouteLoadingView : FrameworkElement
     protected override void OnRender(DrawingContext dc)
     {
         base.OnRender(dc);
-        var teal=(Brush?)TryFindResource("Brush.Success") ?? Brushes.Teal;
+        var success=(Brush?)TryFindResource("Brush.Success") ?? Brushes.Teal;
         var muted=(Brush?)TryFindResource("Brush.TextMuted") ?? Brushes.Gray;
         var surface=(Brush?)TryFindResource("Brush.Surface") ?? Brushes.White;
         dc.DrawRoundedRectangle(surface,new Pen(muted,1),new Rect(12,8,296,154),10,10);
@@ -37,12 +37,12 @@ public sealed class RouteLoadingView : FrameworkElement
         // jump.
         var blend=0.5-0.5*Math.Cos(t*Math.PI*2);
         var routePoints=stops.Zip(holding,(a,b)=>new Point(a.X+(b.X-a.X)*blend,a.Y+(b.Y-a.Y)*blend)).ToArray();
-        var routePen=new Pen(teal,2){DashStyle=DashStyles.Dash};
+        var routePen=new Pen(success,2){DashStyle=DashStyles.Dash};
         for(var i=1;i<routePoints.Length;i++)dc.DrawLine(routePen,routePoints[i-1],routePoints[i]);
         var phase=(clock.Elapsed.TotalSeconds/1.4)%1;
         // Phase is spread across the 4 segments; the index is capped at the last segment so phase
         // near 1 still interpolates inside it.
         var edge=(routePoints.Length-1)*phase; int edgeIndex=Math.Min((int)edge,routePoints.Length-2); var marker=routePoints[edgeIndex]+(routePoints[edgeIndex+1]-routePoints[edgeIndex])*(edge-edgeIndex);
-        dc.DrawEllipse(teal,null,marker,5,5);
+        dc.DrawEllipse(success,null,marker,5,5);
     }
 }

@@ -8,19 +8,19 @@ namespace RenneRex.Desktop;
 /// </summary>
 public static class SavingTimePulse
 {
-    public static readonly DependencyProperty IsActiveProperty=DependencyProperty.RegisterAttached(nameof(GetIsActive).Replace("Get",""),typeof(bool),typeof(SavingTimePulse),new PropertyMetadata(false,Changed));
+    public static readonly DependencyProperty IsActiveProperty=DependencyProperty.RegisterAttached("IsActive",typeof(bool),typeof(SavingTimePulse),new PropertyMetadata(false,Changed));
     public static bool GetIsActive(DependencyObject target)=>(bool)target.GetValue(IsActiveProperty);
     public static void SetIsActive(DependencyObject target,bool value)=>target.SetValue(IsActiveProperty,value);
     static void Changed(DependencyObject target,DependencyPropertyChangedEventArgs e)
     {
         if(target is not FrameworkElement element)return;
         // Detach first so toggling never stacks duplicate handlers.
-        element.Loaded-= Loaded; element.Unloaded-= Unloaded;
-        if((bool)e.NewValue){element.Loaded+= Loaded; element.Unloaded+= Unloaded;}
+        element.Loaded-= ElementLoaded; element.Unloaded-= ElementUnloaded;
+        if((bool)e.NewValue){element.Loaded+= ElementLoaded; element.Unloaded+= ElementUnloaded;}
         Update(element);
     }
-    static void Loaded(object sender,RoutedEventArgs e)=>Update((FrameworkElement)sender);
-    static void Unloaded(object sender,RoutedEventArgs e)=>((FrameworkElement)sender).BeginAnimation(UIElement.OpacityProperty,null);
+    static void ElementLoaded(object sender,RoutedEventArgs e)=>Update((FrameworkElement)sender);
+    static void ElementUnloaded(object sender,RoutedEventArgs e)=>((FrameworkElement)sender).BeginAnimation(UIElement.OpacityProperty,null);
     static void Update(FrameworkElement element)
     {
         // Clears any running pulse and restores the base opacity before deciding whether to

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using RenneRex.Core;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 
