@@ -110,10 +110,10 @@ public class CoverEngineTests
         }
         Assert.Equal((40.0, 0.0), Onizle(_ => { }));
         Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicKorumaNedeni = "korunan"));
-        Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicTercihi = DxfDiliYerel.HesapsaClosed));
+        Assert.Equal((50.0, 10.0), Onizle(y => y.BaslangicTercihi = DxfDiliYerel.Kapali));
 
         // Rebuilding the blocks from the sheet's order, and updating a saved route from it.
-        var plaka = Ardisik(y => y.BaslangicTercihi = DxfDiliYerel.HesapsaClosed);
+        var plaka = Ardisik(y => y.BaslangicTercihi = DxfDiliYerel.Kapali);
         var belge = new KesimDuzenlemeBelgesi { Plakalar = [plaka], TumYolSirasi = ["a-y", "b-y"], TumTakimVerileriHazir = true };
         var bas = Assert.Single(KesimTakimRotalari.Olustur(belge)).Plan.OptimizasyonBaslangiclari["b-y"];
         Assert.Equal((50.0, 10.0), (bas.X, bas.Y));

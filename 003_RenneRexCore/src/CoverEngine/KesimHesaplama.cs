@@ -166,13 +166,13 @@ public static class KesimHesaplama
         List<KesimNoktasi> sonuc;
         // Any other preference yields no candidates. With no straight edge at all, the corner
         // points are dropped too.
-        if (tercih == DxfDiliYerel.CekmeNoktalari)
+        if (tercih == DxfDiliYerel.Kose)
         {
             sonuc = kenarlar.Any(k => k.Dogru)
                 ? kenarlar.Select(k => k.Bas).ToList()
                 : [];
         }
-        else if (tercih == DxfDiliYerel.UzakOrtasi)
+        else if (tercih == DxfDiliYerel.KenarOrtasi)
         {
             var duzKenarlar = kenarlar.Where(k => k.Dogru).ToList();
             var enUzun = duzKenarlar.Select(k => k.Uzunluk).DefaultIfEmpty(0).Max();
@@ -205,7 +205,7 @@ public static class KesimHesaplama
 
     /// <summary>
     /// Each cut group chains on its own. A part's start is the optimised start if set, else the
-    /// candidate nearest the previous exit in that group (not for protected or HesapsaClosed
+    /// candidate nearest the previous exit in that group (not for protected or Kapali
     /// paths), else the chosen first start, else the stored start.
     /// </summary>
     public static Dictionary<string, KesimNoktasi> Onizleme(KesimPlakasi plaka)
@@ -223,7 +223,7 @@ public static class KesimHesaplama
             var secili = plaka.OptimizasyonBaslangiclari.TryGetValue(yol.Id, out var hedef)
                 ? hedef
                 : referans is not null && yol.Adaylar.Count > 0
-                    && yol.BaslangicTercihi != DxfDiliYerel.HesapsaClosed && string.IsNullOrEmpty(yol.BaslangicKorumaNedeni)
+                    && yol.BaslangicTercihi != DxfDiliYerel.Kapali && string.IsNullOrEmpty(yol.BaslangicKorumaNedeni)
                     ? EnYakin(yol.Adaylar, referans)
                     : ilk ?? yol.Baslangic;
             sonuc[parca.Id] = secili;
@@ -245,8 +245,8 @@ public static class KesimHesaplama
         var ilkYol = IlkManuelParca(plaka)?.Yollar.OrderBy(y => y.IlkSira).LastOrDefault();
         return ilkYol is not null
             && string.IsNullOrEmpty(ilkYol.BaslangicKorumaNedeni)
-            && (ilkYol.BaslangicTercihi == DxfDiliYerel.CekmeNoktalari
-                || ilkYol.BaslangicTercihi == DxfDiliYerel.UzakOrtasi)
+            && (ilkYol.BaslangicTercihi == DxfDiliYerel.Kose
+                || ilkYol.BaslangicTercihi == DxfDiliYerel.KenarOrtasi)
             ? ilkYol.Adaylar
             : [];
     }
@@ -271,7 +271,7 @@ public static class KesimHesaplama
                 || hedef is null
                 || !double.IsFinite(hedef.X)
                 || !double.IsFinite(hedef.Y)
-                || !((yol.BaslangicTercihi != DxfDiliYerel.HesapsaClosed
+                || !((yol.BaslangicTercihi != DxfDiliYerel.Kapali
                         && string.IsNullOrEmpty(yol.BaslangicKorumaNedeni)
                         ? yol.Adaylar
                         : [yol.Baslangic]).Any(p =>
@@ -282,9 +282,9 @@ public static class KesimHesaplama
             }
         }
 
-        // An undetermined-start path must be a two-candidate open contour running from entry to
+        // An open-end path must be a two-candidate open contour running from entry to
         // exit, with entry and exit differing. Each of these must be a candidate.
-        foreach (var yol in yollarById.Values.Where(y => y.BaslangicTercihi == DxfDiliYerel.Belirsiz))
+        foreach (var yol in yollarById.Values.Where(y => y.BaslangicTercihi == DxfDiliYerel.AcikUc))
         {
             if (yol.Adaylar.Count != 2 || yol.Kontur.Count < 2 || !BaslangicAyni(yol.Baslangic, yol.Giris)
                 || !BaslangicAyni(yol.Kontur[0], yol.Giris)
@@ -293,7 +293,7 @@ public static class KesimHesaplama
                 || !yol.Adaylar.Any(n => BaslangicAyni(n, yol.Giris))
                 || !yol.Adaylar.Any(n => BaslangicAyni(n, yol.Cikis)))
             {
-                throw new InvalidOperationException(DxfDiliYerel.BelirsizBaslangicKonturTutarsiz);
+                throw new InvalidOperationException(DxfDiliYerel.AcikUcBaslangicKonturTutarsiz);
             }
         }
 
@@ -327,12 +327,12 @@ public static class KesimHesaplama
             return new KesimNoktasi(bitis.X, bitis.Y);
         }
 
-        // Undetermined paths may only flip ends. Starting at the exit swaps entry and exit.
-        if (yol.BaslangicTercihi == DxfDiliYerel.Belirsiz)
+        // Open-end paths may only flip ends. Starting at the exit swaps entry and exit.
+        if (yol.BaslangicTercihi == DxfDiliYerel.AcikUc)
         {
             if (yol.Adaylar.Count != 2 || !BaslangicAyni(bas, yol.Cikis))
             {
-                throw new InvalidOperationException(DxfDiliYerel.BelirsizKesimDonusumuDesteklenmiyor);
+                throw new InvalidOperationException(DxfDiliYerel.AcikUcKesimDonusumuDesteklenmiyor);
             }
 
             var son = cikis ? yol.Giris! : yol.Cikis!;
@@ -354,12 +354,12 @@ public static class KesimHesaplama
         => KesimDegisiklikKontrolu.BaslangicAyni(a, b);
 
     /// <summary>
-    /// Applies only to the first part in order. Protected or HesapsaClosed paths keep their start.
+    /// Applies only to the first part in order. Protected or Kapali paths keep their start.
     /// </summary>
     public static KesimNoktasi? IlkBaslangiciBul(KesimPlakasi plaka, KesimYoluKaydi yol)
     {
         if (plaka.IlkBaslangicNoktasi is null
-            || yol.BaslangicTercihi == DxfDiliYerel.HesapsaClosed
+            || yol.BaslangicTercihi == DxfDiliYerel.Kapali
             || !string.IsNullOrEmpty(yol.BaslangicKorumaNedeni)
             || IlkManuelParca(plaka)?.Yollar.Any(y => y.Id == yol.Id) != true)
         {

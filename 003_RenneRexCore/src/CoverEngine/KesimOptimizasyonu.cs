@@ -192,7 +192,7 @@ public static class KesimOptimizasyonu
 
     private static IReadOnlyList<KesimNoktasi> Baslangiclar(KesimYoluKaydi y) =>
         !string.IsNullOrEmpty(y.BaslangicKorumaNedeni) || y.BaslangicTercihi == BaslangicTercihleri.Dokunma()
-            || y.BaslangicTercihi == DxfDiliYerel.HesapsaClosed || y.Adaylar.Count == 0
+            || y.BaslangicTercihi == DxfDiliYerel.Kapali || y.Adaylar.Count == 0
             ? [y.Baslangic] : y.Adaylar;
 
     private static double Uzaklik(KesimNoktasi a, KesimNoktasi b) => Math.Sqrt(a.UzaklikKaresi(b));

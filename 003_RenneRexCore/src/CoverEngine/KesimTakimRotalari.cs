@@ -202,7 +202,7 @@ public static class KesimTakimRotalari
                             // Baslangic, and each later path uses the candidate nearest the
                             // previous motion point.
                             if (y.BaslangicTercihi != BaslangicTercihleri.Dokunma() &&
-                                y.BaslangicTercihi != DxfDiliYerel.HesapsaClosed &&
+                                y.BaslangicTercihi != DxfDiliYerel.Kapali &&
                                 string.IsNullOrEmpty(y.BaslangicKorumaNedeni))
                             {
                                 var optimized = base0.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id);
@@ -367,7 +367,7 @@ public static class KesimTakimRotalari
                     {
                         var start = y.Baslangic;
                         if (!sifirla && y.BaslangicTercihi != BaslangicTercihleri.Dokunma() &&
-                            y.BaslangicTercihi != DxfDiliYerel.HesapsaClosed &&
+                            y.BaslangicTercihi != DxfDiliYerel.Kapali &&
                             string.IsNullOrEmpty(y.BaslangicKorumaNedeni))
                         {
                             // A stored sheet start takes precedence; the first-start search or
