@@ -35,17 +35,17 @@ public static class KesimOtomatikEvreler
             )
             {
                 KesimHesaplama.IlkBaslangiciDogrula(e.Plan);
-                List<KesimYoluKaydi> list = e.Plan.Parcalar.SelectMany((KesimParcasi p) => p.Yollar).ToList();
+                List<KesimYoluKaydi> yollar = e.Plan.Parcalar.SelectMany((KesimParcasi p) => p.Yollar).ToList();
 
                 // Each stage must hold at least one path, and all its paths must share one cut
                 // group, one operation and one tool, with a non-empty, unique Id and a signature.
                 if (
-                    list.Count == 0
+                    yollar.Count == 0
                     || (
-                        list.Select((KesimYoluKaydi y) => y.KesimGrubu).Distinct().Count() != 1
-                        || list.Select((KesimYoluKaydi y) => y.Operasyon).Distinct().Count() != 1
-                        || list.Select((KesimYoluKaydi y) => y.Takim).Distinct().Count() != 1
-                        || list.Any((KesimYoluKaydi y) => string.IsNullOrEmpty(y.Id) || !ids.Add(y.Id) || string.IsNullOrEmpty(y.IslemeImzasi))
+                        yollar.Select((KesimYoluKaydi y) => y.KesimGrubu).Distinct().Count() != 1
+                        || yollar.Select((KesimYoluKaydi y) => y.Operasyon).Distinct().Count() != 1
+                        || yollar.Select((KesimYoluKaydi y) => y.Takim).Distinct().Count() != 1
+                        || yollar.Any((KesimYoluKaydi y) => string.IsNullOrEmpty(y.Id) || !ids.Add(y.Id) || string.IsNullOrEmpty(y.IslemeImzasi))
                     )
                 )
                 {
@@ -53,7 +53,7 @@ public static class KesimOtomatikEvreler
                 }
 
                 // Paths whose signature has this prefix must keep this start preference.
-                if (list.Any((KesimYoluKaydi y) => y.IslemeImzasi.StartsWith(da.jg.DF(), StringComparison.Ordinal) && y.BaslangicTercihi != da.jg.F()))
+                if (yollar.Any((KesimYoluKaydi y) => y.IslemeImzasi.StartsWith(da.jg.DF(), StringComparison.Ordinal) && y.BaslangicTercihi != da.jg.F()))
                 {
                     throw new InvalidOperationException(da.jg.CV());
                 }
@@ -69,23 +69,23 @@ public static class KesimOtomatikEvreler
         foreach (IGrouping<string, KesimOtomatikEvre> group in from e in b.KabaBitisEvreleri
                  group e by e.EsEvreAnahtari)
         {
-            List<KesimOtomatikEvre> list2 = group.ToList();
-            int no = list2[0].TemsilciPlakaNo;
-            KesimOtomatikEvre representative = list2.SingleOrDefault((KesimOtomatikEvre e) => e.Plan.No == no);
+            List<KesimOtomatikEvre> evreler = group.ToList();
+            int temsilciNo = evreler[0].TemsilciPlakaNo;
+            KesimOtomatikEvre representative = evreler.SingleOrDefault((KesimOtomatikEvre e) => e.Plan.No == temsilciNo);
 
             if (
                 representative == null
-                || list2.Any((KesimOtomatikEvre e) => e.TemsilciPlakaNo != no)
-                || list2.Select((KesimOtomatikEvre e) => e.Plan.No).Distinct().Count() != list2.Count
+                || evreler.Any((KesimOtomatikEvre e) => e.TemsilciPlakaNo != temsilciNo)
+                || evreler.Select((KesimOtomatikEvre e) => e.Plan.No).Distinct().Count() != evreler.Count
             )
             {
                 throw new InvalidOperationException(da.jg.Cv());
             }
 
-            int num = list2.Min((KesimOtomatikEvre e) => e.Plan.No);
+            int enKucukNo = evreler.Min((KesimOtomatikEvre e) => e.Plan.No);
             // With two or more stages, every plan must also carry the representative's number as
             // its group number, so the sheet-group check below sees one group.
-            if (no != num || (list2.Count > 1 && list2.Any((KesimOtomatikEvre e) => e.Plan.GrupNo != no)))
+            if (temsilciNo != enKucukNo || (evreler.Count > 1 && evreler.Any((KesimOtomatikEvre e) => e.Plan.GrupNo != temsilciNo)))
             {
                 throw new InvalidOperationException(da.jg.Cv());
             }
@@ -93,7 +93,7 @@ public static class KesimOtomatikEvreler
             KesimPlakaGruplari.Dogrula(
                 new KesimDuzenlemeBelgesi
                 {
-                    Plakalar = list2.Select((KesimOtomatikEvre e) => e.Plan).ToList()
+                    Plakalar = evreler.Select((KesimOtomatikEvre e) => e.Plan).ToList()
                 }
             );
 
@@ -105,7 +105,7 @@ public static class KesimOtomatikEvreler
             );
 
             if (
-                list2.Any(
+                evreler.Any(
                     (KesimOtomatikEvre e) =>
                         e.Plan.Parcalar.Any(
                             (KesimParcasi p) =>

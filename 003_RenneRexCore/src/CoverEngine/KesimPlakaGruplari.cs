@@ -81,14 +81,14 @@ public static class KesimPlakaGruplari
             {
                 foreach (KesimYoluKaydi yol in parca.Yollar)
                 {
-                    if (kaynak.OptimizasyonBaslangiclari.TryGetValue(yol.Id, out var value))
+                    if (kaynak.OptimizasyonBaslangiclari.TryGetValue(yol.Id, out var kaynakBaslangic))
                     {
-                        KesimYoluKaydi kesimYoluKaydi = harita[parca.YerlesimAnahtari].Yollar.Single((KesimYoluKaydi y) => y.EsYolAnahtari == yol.EsYolAnahtari);
+                        KesimYoluKaydi hedefYol = harita[parca.YerlesimAnahtari].Yollar.Single((KesimYoluKaydi y) => y.EsYolAnahtari == yol.EsYolAnahtari);
                         // A path that has this start preference or a protection reason keeps its
                         // own start; otherwise the source start is shifted by the difference in
                         // reference position, e.g. source ref (100, 0), target ref (400, 50) moves
                         // (10, 5) to (310, 55).
-                        baslangiclar.Add(kesimYoluKaydi.Id, ((kesimYoluKaydi.BaslangicTercihi == da.jg.F() || !string.IsNullOrEmpty(kesimYoluKaydi.BaslangicKorumaNedeni)) ? new KesimNoktasi(kesimYoluKaydi.Baslangic.X, kesimYoluKaydi.Baslangic.Y) : Tasi(value, plaka.ReferansX - kaynak.ReferansX, plaka.ReferansY - kaynak.ReferansY))!);
+                        baslangiclar.Add(hedefYol.Id, ((hedefYol.BaslangicTercihi == da.jg.F() || !string.IsNullOrEmpty(hedefYol.BaslangicKorumaNedeni)) ? new KesimNoktasi(hedefYol.Baslangic.X, hedefYol.Baslangic.Y) : Tasi(kaynakBaslangic, plaka.ReferansX - kaynak.ReferansX, plaka.ReferansY - kaynak.ReferansY))!);
                     }
                 }
             }
@@ -119,48 +119,48 @@ public static class KesimPlakaGruplari
     /// </summary>
     public static void Dogrula(KesimDuzenlemeBelgesi b)
     {
-        foreach (IGrouping<int, KesimPlakasi> item in from p in b.Plakalar
+        foreach (IGrouping<int, KesimPlakasi> grup in from p in b.Plakalar
                  where p.GrupNo != 0
                  group p by p.GrupNo)
         {
-            KesimPlakasi kesimPlakasi = item.SingleOrDefault((KesimPlakasi p) => p.No == item.Key) ?? throw new InvalidOperationException(da.jg.CX());
-            List<int> list = item.Select((KesimPlakasi p) => p.No).OrderBy((int n) => n).ToList();
-            if (kesimPlakasi.No != list[0])
+            KesimPlakasi temsilci = grup.SingleOrDefault((KesimPlakasi p) => p.No == grup.Key) ?? throw new InvalidOperationException(da.jg.CX());
+            List<int> numaralar = grup.Select((KesimPlakasi p) => p.No).OrderBy((int n) => n).ToList();
+            if (temsilci.No != numaralar[0])
             {
                 throw new InvalidOperationException(da.jg.Cx());
             }
 
             // Representative layout keys must be non-empty and unique; keys are compared with
             // ordinal order so comparisons do not depend on culture.
-            List<string> list2 = kesimPlakasi.Parcalar.Select((KesimParcasi p) => p.YerlesimAnahtari).OrderBy((string k) => k, StringComparer.Ordinal)
+            List<string> anahtarlar = temsilci.Parcalar.Select((KesimParcasi p) => p.YerlesimAnahtari).OrderBy((string k) => k, StringComparer.Ordinal)
                 .ToList();
 
-            if (list2.Any(string.IsNullOrEmpty) || list2.Distinct().Count() != list2.Count)
+            if (anahtarlar.Any(string.IsNullOrEmpty) || anahtarlar.Distinct().Count() != anahtarlar.Count)
             {
                 throw new InvalidOperationException(da.jg.CY());
             }
 
-            foreach (KesimPlakasi item2 in item)
+            foreach (KesimPlakasi plaka in grup)
             {
                 if (
-                    !item2.GrupPlakalari.SequenceEqual(list)
-                    || !item2.Parcalar.Select((KesimParcasi p) => p.YerlesimAnahtari).OrderBy((string k) => k, StringComparer.Ordinal)
-                        .SequenceEqual(list2)
+                    !plaka.GrupPlakalari.SequenceEqual(numaralar)
+                    || !plaka.Parcalar.Select((KesimParcasi p) => p.YerlesimAnahtari).OrderBy((string k) => k, StringComparer.Ordinal)
+                        .SequenceEqual(anahtarlar)
                 )
                 {
                     throw new InvalidOperationException(da.jg.Cy());
                 }
 
-                foreach (KesimParcasi parca in item2.Parcalar)
+                foreach (KesimParcasi parca in plaka.Parcalar)
                 {
-                    KesimParcasi kesimParcasi = kesimPlakasi.Parcalar.Single((KesimParcasi p) => p.YerlesimAnahtari == parca.YerlesimAnahtari);
+                    KesimParcasi temsilciParca = temsilci.Parcalar.Single((KesimParcasi p) => p.YerlesimAnahtari == parca.YerlesimAnahtari);
                     // Within a part, pairing keys must be non-empty and unique, and the multiset
                     // of key, tool and start preference must equal the representative's part.
                     if (
                         !parca.Yollar.Any((KesimYoluKaydi y) => string.IsNullOrEmpty(y.EsYolAnahtari))
                         && parca.Yollar.Select((KesimYoluKaydi y) => y.EsYolAnahtari).Distinct().Count() == parca.Yollar.Count
                         && parca.Yollar.Select((KesimYoluKaydi y) => $"{y.EsYolAnahtari}{da.jg.G()}{y.Takim}{da.jg.G()}{y.BaslangicTercihi}")
-                            .OrderBy((string s) => s, StringComparer.Ordinal).SequenceEqual(kesimParcasi.Yollar.Select((KesimYoluKaydi y) => $"{y.EsYolAnahtari}{da.jg.G()}{y.Takim}{da.jg.G()}{y.BaslangicTercihi}")
+                            .OrderBy((string s) => s, StringComparer.Ordinal).SequenceEqual(temsilciParca.Yollar.Select((KesimYoluKaydi y) => $"{y.EsYolAnahtari}{da.jg.G()}{y.Takim}{da.jg.G()}{y.BaslangicTercihi}")
                                 .OrderBy((string s) => s, StringComparer.Ordinal))
                     )
                     {
@@ -201,10 +201,10 @@ public static class KesimPlakaGruplari
         }
 
         IReadOnlyList<KesimNoktasi> tasinan = Tasi(a, dx, dy);
-        double num = Alan(tasinan);
-        double num2 = Alan(b);
+        double tasinanAlan = Alan(tasinan);
+        double hedefAlan = Alan(b);
         // Area tolerance is 0.01 absolute or 1e-8 relative, whichever is larger.
-        if (Math.Abs(num - num2) > Math.Max(0.01, Math.Abs(num) * 1E-08))
+        if (Math.Abs(tasinanAlan - hedefAlan) > Math.Max(0.01, Math.Abs(tasinanAlan) * 1E-08))
         {
             return false;
         }
@@ -227,15 +227,15 @@ public static class KesimPlakaGruplari
         for (int i = 0; i < c.Count; i++)
         {
             KesimNoktasi a = c[i];
-            KesimNoktasi kesimNoktasi = c[(i + 1) % c.Count];
-            double num = kesimNoktasi.X - a.X;
-            double num2 = kesimNoktasi.Y - a.Y;
-            double num3 = num * num + num2 * num2;
+            KesimNoktasi b = c[(i + 1) % c.Count];
+            double dx = b.X - a.X;
+            double dy = b.Y - a.Y;
+            double uzunlukKaresi = dx * dx + dy * dy;
             // Projects p onto the closed edge from a to the next vertex; near-zero-length edges
             // fall back to the vertex itself.
-            double t = ((num3 > 1E-12) ? Math.Clamp((((p.X - a.X) * num + (p.Y - a.Y) * num2) / num3), 0.0, 1.0) : 0.0);
+            double t = ((uzunlukKaresi > 1E-12) ? Math.Clamp((((p.X - a.X) * dx + (p.Y - a.Y) * dy) / uzunlukKaresi), 0.0, 1.0) : 0.0);
             // Squared distance 1e-6 means within 0.001 units of the edge.
-            if (p.UzaklikKaresi(new KesimNoktasi(a.X + t * num, a.Y + t * num2)) <= 1E-06)
+            if (p.UzaklikKaresi(new KesimNoktasi(a.X + t * dx, a.Y + t * dy)) <= 1E-06)
             {
                 return true;
             }
