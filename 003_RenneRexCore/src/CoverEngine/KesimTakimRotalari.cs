@@ -83,20 +83,20 @@ public static class KesimTakimRotalari
         var used = new HashSet<string>();
         var result = new List<KesimTakimArama>();
 
-        int g = 0;
-        while (g < ordered.Count)
+        int first = 0;
+        while (first < ordered.Count)
         {
-            int next = g + 1;
+            int next = first + 1;
             // A block ends at a sheet change, a tool change, or a gap in IlkSira. For example,
             // sequence numbers 4, 5, 7 with the same tool give two blocks, [4, 5] and [7].
             while (next < ordered.Count &&
-                   ordered[next].No == ordered[g].No &&
-                   Takim(ordered[next].Path) == Takim(ordered[g].Path) &&
+                   ordered[next].No == ordered[first].No &&
+                   Takim(ordered[next].Path) == Takim(ordered[first].Path) &&
                    ordered[next].Path.IlkSira == ordered[next - 1].Path.IlkSira + 1)
                 next++;
 
-            var span = ordered.GetRange(g, next - g);
-            g = next;
+            var span = ordered.GetRange(first, next - first);
+            first = next;
             var sheet = b.Plakalar.Single(p => p.No == span[0].No);
             // The block key hashes the path ids sorted ordinally, so it depends only on which
             // paths are in the block, not on their order. Saved routes are found by this key.
@@ -111,10 +111,10 @@ public static class KesimTakimRotalari
             var designKeys = new Dictionary<string, int>();
             // Paths sharing an IslemPaketi form one part. A path without a package becomes its own
             // part, keyed by its id.
-            foreach (var stream in span.GroupBy(x => string.IsNullOrEmpty(x.Path.IslemPaketi)
+            foreach (var packet in span.GroupBy(x => string.IsNullOrEmpty(x.Path.IslemPaketi)
                          ? "servo:" + x.Path.Id : "paket:" + x.Path.IslemPaketi))
             {
-                var paths = stream.Select(x => Kopya(x.Path)).OrderBy(y => y.IlkSira).ToList();
+                var paths = packet.Select(x => Kopya(x.Path)).OrderBy(y => y.IlkSira).ToList();
                 // A path marked YalnizSira must belong to a package and keep the Dokunma
                 // preference; otherwise reordering could separate it from its pair.
                 if (paths.Any(y => y.YalnizSira && (string.IsNullOrEmpty(y.IslemPaketi) ||
@@ -147,10 +147,10 @@ public static class KesimTakimRotalari
                 plan.Parcalar.Add(new KesimParcasi
                 {
                     Id = paths[0].Id,
-                    Ad = stream.First().Part.Ad,
+                    Ad = packet.First().Part.Ad,
                     YerlesimAnahtari = design + "#" + physical,
                     OtomatikSira = paths[0].IlkSira,
-                    Kontur = stream.First().Part.Kontur,
+                    Kontur = packet.First().Part.Kontur,
                     Yollar = paths
                 });
             }
@@ -177,13 +177,13 @@ public static class KesimTakimRotalari
                 var optimizedStarts = plan.Parcalar.SelectMany(p => p.Yollar)
                     .ToDictionary(y => y.Id, y => y.Baslangic);
                 bool changed = false;
-                foreach (var base0 in KaynakPlanlar(b).Where(p => p.No == plan.No &&
+                foreach (var sourcePlan in KaynakPlanlar(b).Where(p => p.No == plan.No &&
                          (p.ManuelSira.Count > 0 || p.OptimizasyonSirasi.Count > 0)))
                 {
-                    foreach (int group in base0.Parcalar.SelectMany(p => p.Yollar)
+                    foreach (int group in sourcePlan.Parcalar.SelectMany(p => p.Yollar)
                         .Select(y => y.KesimGrubu).Distinct())
                     {
-                        var baseRoute = KesimHesaplama.YolSirasi(base0, group)
+                        var baseRoute = KesimHesaplama.YolSirasi(sourcePlan, group)
                             .Where(y => order.Contains(y.Id)).ToList();
                         if (baseRoute.Count == 0) continue;
                         var subset = baseRoute.Select(y => y.Id).ToHashSet();
@@ -205,11 +205,11 @@ public static class KesimTakimRotalari
                                 y.BaslangicTercihi != DxfDiliYerel.Kapali &&
                                 string.IsNullOrEmpty(y.BaslangicKorumaNedeni))
                             {
-                                var optimized = base0.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id);
+                                var optimized = sourcePlan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id);
                                 if (optimized is null)
                                 {
                                     optimized = last is null
-                                        ? KesimHesaplama.IlkBaslangiciBul(base0, y) ?? y.Baslangic
+                                        ? KesimHesaplama.IlkBaslangiciBul(sourcePlan, y) ?? y.Baslangic
                                         : KesimHesaplama.EnYakin(y.Adaylar, last);
                                 }
                                 start = optimized;
@@ -239,9 +239,9 @@ public static class KesimTakimRotalari
                     {
                         // The pattern key includes the effective start of each path, so the same
                         // layout with different start points produces different keys.
-                        var g = plan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id) ?? y.Baslangic;
-                        return new { x = Math.Round(g.X - sheet.ReferansX, 4),
-                                     y = Math.Round(g.Y - sheet.ReferansY, 4) };
+                        var start = plan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id) ?? y.Baslangic;
+                        return new { x = Math.Round(start.X - sheet.ReferansX, 4),
+                                     y = Math.Round(start.Y - sheet.ReferansY, 4) };
                     })
                 }))
             });
@@ -267,17 +267,17 @@ public static class KesimTakimRotalari
 
         var owners = p.Parcalar.SelectMany(c => c.Yollar.Select(y => (y.Id, c)))
             .ToDictionary(x => x.Id, x => x.c);
-        var units = ids.Select((id) => owners[id]).Distinct().ToList();
-        foreach (var unit in units)
+        var parts = ids.Select((id) => owners[id]).Distinct().ToList();
+        foreach (var part in parts)
         {
             // Within each part, the route must keep the paths in IlkSira order. Only whole parts
             // may be reordered, so OptimizasyonSirasi holds part ids in the order each part first
             // appears.
-            var edgeOrder = ids.Where(id => ReferenceEquals(owners[id], unit)).ToList();
-            if (!edgeOrder.SequenceEqual(unit.Yollar.OrderBy(y => y.IlkSira).Select(y => y.Id)))
+            var pathOrder = ids.Where(id => ReferenceEquals(owners[id], part)).ToList();
+            if (!pathOrder.SequenceEqual(part.Yollar.OrderBy(y => y.IlkSira).Select(y => y.Id)))
                 throw new InvalidOperationException("Takım rotası yüklü kontur kaydının selektör sırasını bozuyor.");
         }
-        p.OptimizasyonSirasi = units.Select(c => c.Id).ToList();
+        p.OptimizasyonSirasi = parts.Select(c => c.Id).ToList();
     }
 
     /// <summary>
@@ -350,20 +350,20 @@ public static class KesimTakimRotalari
                     // When sifirla is set, the reset order is IlkSira order and start points come
                     // from Baslangic; otherwise the sheet's current cutting order is used. Either
                     // way, only ids already in the route are considered.
-                    var unselected = (sifirla
+                    var groupPaths = (sifirla
                         ? sheet.Parcalar.SelectMany(c => c.Yollar).Where(y => y.KesimGrubu == group)
                             .OrderBy(y => y.IlkSira).ToList()
                         : KesimHesaplama.YolSirasi(sheet, group))
                         .Where(y => route.YolSirasi.Contains(y.Id)).ToList();
-                    var subset = unselected.Select(y => y.Id).ToHashSet();
+                    var subset = groupPaths.Select(y => y.Id).ToHashSet();
                     if (subset.Count == 0) continue;
                     var ordinals = route.YolSirasi.Select((id, i) => (id, i))
                         .Where(x => subset.Contains(x.id)).Select(x => x.i).ToList();
                     // The route keeps the slots belonging to this group and rewrites only which id
                     // fills each slot, so paths of other groups stay where they are.
-                    for (int i = 0; i < ordinals.Count; i++) route.YolSirasi[ordinals[i]] = unselected[i].Id;
+                    for (int i = 0; i < ordinals.Count; i++) route.YolSirasi[ordinals[i]] = groupPaths[i].Id;
                     KesimNoktasi? last = null;
-                    foreach (var y in unselected)
+                    foreach (var y in groupPaths)
                     {
                         var start = y.Baslangic;
                         if (!sifirla && y.BaslangicTercihi != BaslangicTercihleri.Dokunma() &&
