@@ -139,7 +139,7 @@ internal static class KesimCizgiBloklari
                 var sira=new int[n];var kullanildi=new bool[n];sira[0]=tohum;kullanildi[tohum]=true;
                 for(int i=1;i<n;i++)
                 {
-                    int en=-1;double md=double.PositiveInfinity;
+                    int enYakin=-1;double enKisa=double.PositiveInfinity;
                     for(int j=0;j<n;j++)
                     {
                         if(kullanildi[j])
@@ -148,14 +148,14 @@ internal static class KesimCizgiBloklari
                         }
 
                         var d=Mesafe(sira[i-1],j);
-                        if(d<md)
+                        if(d<enKisa)
                         {
-                            md=d;
-                            en=j;
+                            enKisa=d;
+                            enYakin=j;
                         }
                     }
 
-                    sira[i]=en;kullanildi[en]=true;
+                    sira[i]=enYakin;kullanildi[enYakin]=true;
                 }
 
                 Aday(sira);
@@ -168,7 +168,7 @@ internal static class KesimCizgiBloklari
                 var sira=(int[])aday.Sira.Clone();
                 for(int tur=0;tur<4&&!doldu();tur++)
                 {
-                    int bi=-1,bj=-1;var bi2=1e-7;
+                    int bi=-1,bj=-1;var enIyiKazanc=1e-7;
                     // Only positions 1..n-2 move, so the first and last parts stay fixed and the
                     // candidate keeps its endpoint key.
                     for(int i=1;i<n-1&&!doldu();i++)
@@ -185,7 +185,7 @@ internal static class KesimCizgiBloklari
                             // and reinserting it between d and e. A move needs a gain above 1e-7
                             // to count.
                             var iyileşme=Mesafe(a,b)+Mesafe(b,c)+Mesafe(d,e)-Mesafe(a,c)-Mesafe(d,b)-Mesafe(b,e);
-                            if(iyileşme>bi2){bi2=iyileşme;bi=i;bj=j;}
+                            if(iyileşme>enIyiKazanc){enIyiKazanc=iyileşme;bi=i;bj=j;}
                         }
                     }
 

@@ -92,12 +92,12 @@ public static class KesimSureTahmini
                                 basKesim = KesimHesaplama.EnYakin(y.Adaylar, referans);
                         }
                     }
-                    var goturu = KesimHesaplama.HareketNoktasi(y, basKesim, false);
+                    var giris = KesimHesaplama.HareketNoktasi(y, basKesim, false);
                     // Every tool gets an entry even if it has only one path and so no idle travel.
                     if (!mesafeler.ContainsKey(y.Takim)) mesafeler[y.Takim] = 0;
                     // Idle travel is counted only between paths in the same cut group. The first
                     // path of each group adds nothing.
-                    if (son != null) mesafeler[y.Takim] += Math.Sqrt(son.UzaklikKaresi(goturu));
+                    if (son != null) mesafeler[y.Takim] += Math.Sqrt(son.UzaklikKaresi(giris));
                     // The next hop starts from this path's exit point, not from its start.
                     son = KesimHesaplama.HareketNoktasi(y, basKesim, true);
                 }
