@@ -100,7 +100,7 @@ public static class CoverRouteAdapter
                 var location = Point(tool.Plan.OptimizasyonBaslangiclari.GetValueOrDefault(y.Id) ?? y.Baslangic);
                 // A start matches when it lies within 0.001 mm of the planned location. No match
                 // aborts the read with PlanException.
-                var match = paths[y.Id].Starts.FirstOrDefault(s => PlanMetrics.Distance(s.Position ?? s.Entry, location) < .001) ?? throw new PlanException(jg.H(), null);
+                var match = paths[y.Id].Starts.FirstOrDefault(s => PlanMetrics.Distance(s.Position ?? s.Entry, location) < .001) ?? throw new PlanException(jg.H());
                 starts[y.Id] = match.Id;
             }
         }

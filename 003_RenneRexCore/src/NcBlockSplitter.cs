@@ -46,9 +46,9 @@ public static class NcBlockSplitter
         foreach (var raw in lines)
         {
             var trimmed = raw.Trim();
-            var startsStart = hasStartMarker &&
+            var isStartLine = hasStartMarker &&
                               trimmed.StartsWith(startMarker!, StringComparison.OrdinalIgnoreCase);
-            var endsStart = hasEndMarker &&
+            var isEndLine = hasEndMarker &&
                             trimmed.EndsWith(endMarker!, StringComparison.OrdinalIgnoreCase);
 
             // With both markers, lines between blocks are dropped, and a block still open at the
@@ -57,7 +57,7 @@ public static class NcBlockSplitter
             {
                 if (!insideBoundedBlock)
                 {
-                    if (!startsStart) continue;
+                    if (!isStartLine) continue;
                     insideBoundedBlock = true;
                     buffer.Clear();
                     buffer.Add(raw);
@@ -65,7 +65,7 @@ public static class NcBlockSplitter
                 else
                 {
                     buffer.Add(raw);
-                    if (endsStart)
+                    if (isEndLine)
                     {
                         Complete();
                         insideBoundedBlock = false;
@@ -74,7 +74,7 @@ public static class NcBlockSplitter
             }
             else if (hasStartMarker)
             {
-                if (startsStart)
+                if (isStartLine)
                 {
                     if (buffer.Count > 0) Complete();
                     insideBoundedBlock = true;
@@ -84,7 +84,7 @@ public static class NcBlockSplitter
             else
             {
                 buffer.Add(raw);
-                if (endsStart) Complete();
+                if (isEndLine) Complete();
             }
         }
 

@@ -57,7 +57,7 @@ public static class NcLabelTransfer
         var lines = Regex.Matches(text, da.jg.bN()).Where(static item => item.Length > 0).ToArray();
         // Exactly one start marker must exist; zero or several matches are rejected rather than
         // guessed at.
-        var markers = lines.Select(static (match, index) => (Match: match, Index: index)).Where(match => Protocol(match.Match).Equals(start.Trim(), StringComparison.OrdinalIgnoreCase)).ToArray();
+        var markers = lines.Select(static (match, index) => (Match: match, Index: index)).Where(match => TrimmedLine(match.Match).Equals(start.Trim(), StringComparison.OrdinalIgnoreCase)).ToArray();
         if (markers.Length != 1)
         {
             throw new PlanException(da.jg.bn());
@@ -66,7 +66,7 @@ public static class NcLabelTransfer
         var startMarker = markers[0];
         // The end marker is searched only after the start marker, so an end marker that comes
         // first is never used.
-        var endMarker = lines.Skip(startMarker.Index + 1).FirstOrDefault(item => Protocol(item).Equals(end.Trim(), StringComparison.OrdinalIgnoreCase)) ?? throw new PlanException(da.jg.bn());
+        var endMarker = lines.Skip(startMarker.Index + 1).FirstOrDefault(item => TrimmedLine(item).Equals(end.Trim(), StringComparison.OrdinalIgnoreCase)) ?? throw new PlanException(da.jg.bn());
         // Start is the offset just past the start marker line, including its line break; End is
         // where the end marker line begins.
         return (startMarker.Match.Index + startMarker.Match.Length, endMarker.Index);
@@ -147,5 +147,5 @@ public static class NcLabelTransfer
     /// Compares a line without its line break or surrounding spaces, and drops leading
     /// byte-order-mark characters as read through Latin-1.
     /// </summary>
-    internal static string Protocol(Match m) => m.Value.TrimEnd('\r', '\n').Trim().TrimStart('ï', '»', '¿');
+    internal static string TrimmedLine(Match m) => m.Value.TrimEnd('\r', '\n').Trim().TrimStart('ï', '»', '¿');
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using RenneRex.Core.CoverEngine;
 
 namespace RenneRex.Core;
 
@@ -9,18 +10,18 @@ public static class RouteSearch
         PlanValidator.Validate(document.Paths, document.Selection);
         cancellation.ThrowIfCancellationRequested();
         // The fixed seed 1729 makes repeated runs over the same document give the same plan.
-        var cover = CoverRouteAdapter.Build(document); var coverProgress = new CoverProgress(progress); var cover_result = RenneRex.Core.CoverEngine.KesimOptimizasyonu.Hesapla(cover, budget, coverProgress, cancellation, 1729);
-        var selection = CoverRouteAdapter.ReadPlan(document, cover_result.Belge); PlanValidator.Validate(document.Paths, selection);
+        var cover = CoverRouteAdapter.Build(document); var coverProgress = new CoverProgress(progress); var coverResult = KesimOptimizasyonu.Hesapla(cover, budget, coverProgress, cancellation, 1729);
+        var selection = CoverRouteAdapter.ReadPlan(document, coverResult.Belge); PlanValidator.Validate(document.Paths, selection);
         var initial = PlanMetrics.Travel(document.Paths, document.Selection); var score = PlanMetrics.Travel(document.Paths, selection);
         // If the engine's plan is longer than the starting plan, the starting plan is returned, so
         // the result never gets worse.
         if (score > initial + 1e-6) { selection = document.Selection; score = initial; }
-        return new SearchResult(selection, initial, score, cover_result.Deneme, cover_result.IsciSayisi);
+        return new SearchResult(selection, initial, score, coverResult.Deneme, coverResult.IsciSayisi);
     }
 
     public static SearchResult Run(IReadOnlyList<ToolPathRecord> paths, PlanSelection current, TimeSpan budget, IProgress<SearchProgress>? progress = null, CancellationToken cancellation = default)
     {
-        if (budget < TimeSpan.Zero) throw new PlanException(RenneRex.Core.AppText.Get(RenneRex.Core.AppText.BudgetNegative));
+        if (budget < TimeSpan.Zero) throw new PlanException(AppText.Get(AppText.BudgetNegative));
         PlanValidator.Validate(paths, current); var stopwatch = Stopwatch.StartNew();
         var best = new PlanSelection(current.Order.ToArray(), new Dictionary<string, string>(current.Starts));
         var before = PlanMetrics.Travel(paths, best); var score = before; long trials = 0;
@@ -114,7 +115,7 @@ public static class RouteSearch
                 for (int j = 0; j < c.Length; j++)
                 {
                     if (expired()) return null;
-                    // Paths whose start is not Movable keep only their original start; every other
+                    // Paths whose start is Fixed keep only their original start; every other
                     // candidate stays at infinity and is never picked over it.
                     if (g[i].StartCapability == StartCapability.Fixed && c[j].Id != g[i].OriginalStartId) continue;
                     if (i == 0) { dp[j] = 0; continue; }
@@ -133,7 +134,7 @@ public static class RouteSearch
         }
         return starts;
     }
-    private sealed class CoverProgress : IProgress<RenneRex.Core.CoverEngine.KesimOptimizasyonIlerlemesi>
+    private sealed class CoverProgress : IProgress<KesimOptimizasyonIlerlemesi>
     {
         private readonly IProgress<SearchProgress>? _target;
         public CoverProgress(IProgress<SearchProgress>? target) => _target = target;
@@ -141,6 +142,6 @@ public static class RouteSearch
         /// The reported worker count is capped by both the processor count and the group count, and
         /// is never below 1.
         /// </summary>
-        public void Report(RenneRex.Core.CoverEngine.KesimOptimizasyonIlerlemesi p) => _target?.Report(new SearchProgress(p.Saniye, p.Deneme, p.OnceMm, p.SonraMm, Math.Min(Math.Max(1, Environment.ProcessorCount), Math.Max(1, p.GrupSayisi))));
+        public void Report(KesimOptimizasyonIlerlemesi p) => _target?.Report(new SearchProgress(p.Saniye, p.Deneme, p.OnceMm, p.SonraMm, Math.Min(Math.Max(1, Environment.ProcessorCount), Math.Max(1, p.GrupSayisi))));
     }
 }
