@@ -1,7 +1,6 @@
 namespace RenneRex.Core;
 
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 public sealed record SessionDocument(
     int SchemaVersion,

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 namespace RenneRex.Core.CoverEngine;
 /// <summary>
 /// The squared distance avoids a square root. Callers take Math.Sqrt only when they need a real

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-
 namespace RenneRex.Core.CoverEngine;
 
 /// <summary>
